@@ -7,6 +7,8 @@ namespace Mosel
     {
         /// <summary>Primitive type.</summary>
         CONST = 0x0,
+        /// <summary>No structure: a plain value (same bits as CONST).</summary>
+        NONE = 0x0,
         /// <summary>Reference.</summary>
         REF = (1<<12),
         /// <summary>Array.</summary>

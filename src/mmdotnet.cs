@@ -13,7 +13,7 @@ namespace Mosel
     private DllImports.mm_iodrv_open ftbl_dotnetraw_open = null, ftbl_dotnet_open = null;
         
     private Hashtable bindings;
-    internal mmDotNet()
+    internal unsafe mmDotNet()
     {
       bindings = Hashtable.Synchronized(new Hashtable());
       ftbl_common.close    = new DllImports.mm_iodrv_close(IODrv.close);

@@ -764,17 +764,31 @@ namespace Mosel
   {
     private static readonly AsUtf8 instance = new AsUtf8();
 
-    [DllImport("xprmdn-c-helper.dll", EntryPoint="dnXPRM_to_utf8", CharSet=CharSet.Ansi)]
-    [return: MarshalAs(UnmanagedType.SafeArray)]
-    public static extern byte[] toUtf8([MarshalAs(UnmanagedType.LPWStr)]string s);
+    /// <summary>
+    /// NUL-terminated UTF-8 bytes of s (managed: SafeArray returns cannot be marshalled here).
+    /// </summary>
+    public static byte[] toUtf8(string s)
+    {
+      return s == null ? null : System.Text.Encoding.UTF8.GetBytes(s + "\0");
+    }
 
-    [DllImport("xprmdn-c-helper.dll", EntryPoint="dnXPRM_from_utf8", CharSet=CharSet.Ansi)]
-    [return: MarshalAs(UnmanagedType.BStr)]
-    public static extern string fromUtf8(byte[] bytes);
+    /// <summary>
+    /// Decodes UTF-8 bytes up to the first NUL.
+    /// </summary>
+    public static string fromUtf8(byte[] bytes)
+    {
+      if (bytes == null) return null;
+      int n = Array.IndexOf(bytes, (byte)0);
+      return System.Text.Encoding.UTF8.GetString(bytes, 0, n < 0 ? bytes.Length : n);
+    }
 
-    [DllImport("xprmdn-c-helper.dll", EntryPoint="dnXPRM_from_utf8", CharSet=CharSet.Ansi)]
-    [return: MarshalAs(UnmanagedType.BStr)]
-    public static extern string fromUtf8(IntPtr /*byte[] or char* */ pBytes);
+    /// <summary>
+    /// Decodes a NUL-terminated UTF-8 char*; a null pointer gives null.
+    /// </summary>
+    public static string fromUtf8(IntPtr /*byte[] or char* */ pBytes)
+    {
+      return Marshal.PtrToStringUTF8(pBytes);
+    }
 
     /* confusingly, interop XNLS uses the VS_* constants, while the
        low-level calls use the XNLS_* constants */
