@@ -249,6 +249,7 @@ void io_seterr(const char *msg);                /* XPRMni_setioerrmsg */
    else the process's stdin/stdout/stderr */
 Stream *io_def(Model *m, int which);
 void io_model_close(Model *m);                  /* closes the model's own default streams */
+void io_env_reset(void);                        /* XPRMfinish: closes the environment's streams */
 /* messages on the error stream of m (or of the environment for &g_envctx / NULL) */
 void err_printf(Model *m, const char *fmt, ...);
 
@@ -280,7 +281,10 @@ Val val_new(Model *m, int code);     /* default value: 0, 0.0, "", false, or a n
 Val val_copy(Model *m, int code, Val v);  /* deep copy of collections/records, same for scalars */
 /* text of a value as writeln prints it (reals with realfmt of m); returns buf */
 char *val_tostr(Model *m, int code, Val v, char *buf, int size);
-/* initializations: the labelled entity of code 'code' at addr (scalars: Val*, else handle) */
+/* initializations: the labelled entity of code 'code' at addr. addr convention (also for the
+   addrs[] handed to drivers' initfrom/initto): a Val* when STR(code) is S_CONST or S_REF and
+   TYP(code) is not a record type (so integer, real, string, boolean, mpvar, linctr, text);
+   otherwise (sets, arrays, lists, records) the object handle itself. */
 typedef struct CbInit CbInit;
 CbInit *di_cbopen(Model *m, int code, void *addr);
 int di_cbclose(CbInit *cb);                     /* 0 ok */
