@@ -447,7 +447,19 @@ static glp_prob *build(Model *m, Prob *p, const LinCtr *obj, int maximize, int *
     }
     n = gather(p, c, &w);
     if (n > 0)
+    {
+      /* GLPK lists a row's elements in reverse order of insertion: reverse them so that
+         the LP file shows the terms in the order of the expression */
+      int a, b;
+      for (a = 1, b = n; a < b; a++, b--)
+      {
+        int ti = w.ind[a];
+        double tv = w.val[a];
+        w.ind[a] = w.ind[b], w.val[a] = w.val[b];
+        w.ind[b] = ti, w.val[b] = tv;
+      }
       glp_set_mat_row(lp, i + 1, n, w.ind, w.val);
+    }
   }
   free(w.acc);
   free(w.pos);
