@@ -26,6 +26,7 @@ namespace Mosel
       /// </summary>
       internal XPRMProcedureInfo(int type, int nbpar, string partyp)
       {
+        this.type = type | 0x5000;
         this.nbpar = nbpar;
         if (DllImports.XPRM_TYP(type) == XPRMVarType.EXTN && partyp != null && partyp.IndexOf(":") > 0)
         {

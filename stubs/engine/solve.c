@@ -41,6 +41,20 @@
  *   solution values, dual is 0, slack is rhs - act for a constraint and 0 for an expression.
  *   A NULL ctr gives 0 (and -1 for the number).
  *
+ * XPRMexportprob writes the current problem (all registered constraints, also those added
+ * after the last solve; with obj == 1 the objective and direction of the last solve, else a
+ * zero objective) with GLPK's LP writer to a temporary file, then copies it to fname: a plain
+ * file name (relative names are taken from env_workdir() when that is not empty), a
+ * "driver:name" stream opened through io_open, or the model's output stream when fname is
+ * NULL or empty. Columns are named x_1, x_2 ... (column number + 1) and rows r_1, r_2 ...
+ * (row number + 1); the objective's constant appears as a comment (GLPK's writer). Options
+ * are not interpreted. Returns 0, 11 (no constraint and no objective yet) or 13 (writing
+ * failed).
+ *
+ * Not done: the "objective modified" bit 0x20 is never set (objectives are not tracked);
+ * only the main problem exists (XPRMselectprob accepts (m, 0, NULL) only, XPRMgetnextpbcomp
+ * lists nothing); a run cannot be stopped during the simplex (only maxtime limits it).
+ *
  * Objects are never freed (core.h convention); sv_reset only drops the problem state.
  */
 #include <stdio.h>
@@ -179,7 +193,7 @@ typedef struct Prob
   LinCtr obj;               /* copy of the objective of the last solve */
 } Prob;
 
-static Prob *prob_get(Model *m)
+static Prob *__attribute__((noinline)) prob_get(Model *m)
 {
   Prob *p;
   if (m == NULL)
