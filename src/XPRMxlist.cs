@@ -97,6 +97,11 @@ namespace Mosel
 		public override bool IsInitialised { get {return (IntPtr)lstRef != DllImports.NULL;} }
 
 		/// <summary>
+		/// This value as a list.
+		/// </summary>
+		public override XPRMList AsList() { return this; }
+
+		/// <summary>
 		/// Strings contents of this Mosel list in the Mosel syntax
 		/// </summary>
 		/// <returns>contents of this Mosel list in the Mosel syntax</returns>

@@ -49,54 +49,54 @@ namespace Mosel.Tests
                 m.Run();
                 Assert.Equal(XPRMRunResult.RT_OK, m.ExecStatus);
 
-                Assert.Equal(11, m.FindIdentifier("i").AsInteger());
-                Assert.Equal(0.5, m.FindIdentifier("r").AsReal());
-                Assert.Equal("str", m.FindIdentifier("s").AsString());
-                Assert.True(m.FindIdentifier("b").AsBoolean());
+                Assert.Equal(11, TestSupport.Value(m, "i").AsInteger());
+                Assert.Equal(0.5, TestSupport.Value(m, "r").AsReal());
+                Assert.Equal("str", TestSupport.Value(m, "s").AsString());
+                Assert.True(TestSupport.Value(m, "b").AsBoolean());
                 Assert.IsAssignableFrom<XPRMConstant>(m.FindIdentifier("C"));
-                Assert.Equal(10, m.FindIdentifier("C").AsInteger());
+                Assert.Equal(10, TestSupport.Value(m, "C").AsInteger());
 
-                XPRMSet S = m.FindIdentifier("S").AsSet();
+                XPRMSet S = TestSupport.Value(m, "S").AsSet();
                 Assert.Equal(3, S.Size);
                 Assert.Equal(new[] { "a", "b", "c" }, S.GetValuesAsStrings());
                 Assert.Equal("b", S.GetAsString(S.GetIndex("b")));
                 Assert.False(S.IsRange);
                 Assert.True(S.IsDynamic);
-                XPRMSet R = m.FindIdentifier("R").AsSet();
+                XPRMSet R = TestSupport.Value(m, "R").AsSet();
                 Assert.True(R.IsRange);
                 Assert.Equal(new[] { 1, 2, 3, 4 }, R.GetValuesAsIntegers());
 
-                XPRMArray A = m.FindIdentifier("A").AsArray();
+                XPRMArray A = TestSupport.Value(m, "A").AsArray();
                 Assert.Equal(1, A.Dim);
                 Assert.False(A.IsDynamic);
                 Assert.Equal(2.25, A.GetValueAsReal("b"));
                 Assert.Equal(4.5, A.GetValueAsReal("c"));
                 Assert.Equal(3, A.Indices.Count);
 
-                XPRMArray T = m.FindIdentifier("T").AsArray();
+                XPRMArray T = TestSupport.Value(m, "T").AsArray();
                 Assert.Equal(2, T.Dim);
                 Assert.Equal(7, T.GetValueAsInteger("a", 2));
                 Assert.Equal(30, T.GetValueAsInteger("c", 3));
                 Assert.Equal(new[] { "a", "b", "c" }, T.IndexSets[0].GetValuesAsStrings());
 
-                XPRMArray D = m.FindIdentifier("D").AsArray();
+                XPRMArray D = TestSupport.Value(m, "D").AsArray();
                 Assert.True(D.IsDynamic);
                 Assert.Single(D.TEIndices.Cast<int[]>());
                 Assert.Equal("only c", D.GetValueAsString("c"));
-                Assert.Equal("[(c)=only c]", D.ToString());
+                Assert.Equal("D=[(c)=only c]", D.ToString());
 
-                XPRMList L = m.FindIdentifier("L").AsList();
+                XPRMList L = TestSupport.Value(m, "L").AsList();
                 Assert.Equal(new[] { 3, 1, 2 }, L.Cast<XPRMValue>().Select(v => v.AsInteger()).ToArray());
 
-                XPRMRecord p = m.FindIdentifier("p").AsRecord();
+                XPRMRecord p = TestSupport.Value(m, "p").AsRecord();
                 XPRMUserType P = (XPRMUserType)m.ExpandType(p.Type);
                 Assert.Equal("P", P.Name);
                 Assert.Equal("bolt", p.GetValueAsString(P.Fields["name"]));
                 Assert.Equal(12, p.GetValueAsInteger(P.Fields["qty"]));
-                XPRMRecord pa2 = m.FindIdentifier("PA").AsArray().GetValue(2).AsRecord();
+                XPRMRecord pa2 = TestSupport.Value(m, "PA").AsArray().GetValue(2).AsRecord();
                 Assert.Equal(5, pa2.GetValueAsInteger(pa2.Fields["qty"]));
 
-                Assert.Equal("some text", m.FindIdentifier("t").AsExternal().ToString());
+                Assert.Equal("t=some text", TestSupport.Value(m, "t").AsExternal().ToString());
 
                 Dictionary<string, Type> kinds = new Dictionary<string, Type>();
                 foreach (XPRMIdentifier id in m.Identifiers)
@@ -120,7 +120,7 @@ namespace Mosel.Tests
                 m.Run();
                 XPRMException unknown = Assert.Throws<XPRMException>(() => m.FindIdentifier("nosuch"));
                 Assert.Contains("Unknown ident", unknown.Message);
-                XPRMArray T = m.FindIdentifier("T").AsArray();
+                XPRMArray T = TestSupport.Value(m, "T").AsArray();
                 Assert.Throws<XPRMException>(() => T.GetValue("z", 1));
                 Assert.Throws<XPRMException>(() => T.GetValue("a"));
                 Assert.Throws<XPRMException>(() => T.GetValue(new object(), 1));

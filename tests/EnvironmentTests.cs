@@ -21,8 +21,8 @@ namespace Mosel.Tests
             xprm.SetLocaleDir(dir);
             Assert.Equal(dir, xprm.GetLocaleDir());
 
-            Environment.SetEnvironmentVariable("MOSELTEST_DIR", "/data/models");
-            Assert.Equal("/data/models/m.mos", xprm.ExpandPath("${MOSELTEST_DIR}/m.mos"));
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Assert.Equal(home + "/m.mos", xprm.ExpandPath("${HOME}/m.mos"));
 
             xprm.SetModulesPath("/opt/a:/opt/b");
             Assert.Equal("/opt/a:/opt/b", xprm.GetModulesPath());

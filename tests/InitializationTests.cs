@@ -31,8 +31,8 @@ namespace Mosel.Tests
                     "end-model\n");
                 m.Run();
                 Assert.Equal(XPRMRunResult.RT_OK, m.ExecStatus);
-                Assert.Equal(33.5, m.FindIdentifier("total").AsReal());
-                Assert.Equal("bolt", m.FindIdentifier("p").AsRecord().GetValueAsString(m.FindIdentifier("p").AsRecord().Fields["name"]));
+                Assert.Equal(33.5, TestSupport.Value(m, "total").AsReal());
+                Assert.Equal("bolt", TestSupport.Value(m, "p").AsRecord().GetValueAsString(TestSupport.Value(m, "p").AsRecord().Fields["name"]));
                 string text = results.ToString();
                 Assert.Contains("total: 33.5", text);
                 Assert.Contains("names: ['a' 'b' 'c d']", text);
@@ -86,7 +86,7 @@ namespace Mosel.Tests
                 Assert.Equal(new[] { "S", "A", "p" }, labels);
                 Assert.Equal(45.5, received["total"].AsReal());
                 Assert.Equal(4.0, received["A"].AsArray().GetValueAsReal("y"));
-                XPRMRecord p = m.FindIdentifier("p").AsRecord();
+                XPRMRecord p = TestSupport.Value(m, "p").AsRecord();
                 Assert.Equal("kept", p.GetValueAsString(p.Fields["name"]));
             }
         }
@@ -141,7 +141,7 @@ namespace Mosel.Tests
                     " initializations from \"dotnet:data\"\n  n\n end-initializations\nend-model\n");
                 m.Bind("data", new StringReader("n: 2\n"));
                 m.Run();
-                Assert.Equal(2, m.FindIdentifier("n").AsInteger());
+                Assert.Equal(2, TestSupport.Value(m, "n").AsInteger());
             }
         }
 

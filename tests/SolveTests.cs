@@ -35,11 +35,11 @@ namespace Mosel.Tests
                 Assert.True(m.SolutionAvailable);
                 Assert.True(m.ProblemIsValid);
                 Assert.Equal(21, m.ObjectiveValue, 6);
-                XPRMArray make = m.FindIdentifier("make").AsArray();
+                XPRMArray make = TestSupport.Value(m, "make").AsArray();
                 Assert.Equal(3, make.GetValue("x").AsMPVar().Solution, 6);
                 Assert.Equal(1.5, make.GetValue("y").AsMPVar().Solution, 6);
                 Assert.Equal(0, make.GetValue("x").AsMPVar().ReducedCost, 6);
-                XPRMArray cap = m.FindIdentifier("Cap").AsArray();
+                XPRMArray cap = TestSupport.Value(m, "Cap").AsArray();
                 XPRMLinCtr r1 = cap.GetValue("r1").AsLinCtr(), r2 = cap.GetValue("r2").AsLinCtr();
                 Assert.Equal(24, r1.Activity, 6);
                 Assert.Equal(0, r1.Slack, 6);

@@ -24,6 +24,14 @@ namespace Mosel.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// The value of a model's identifier.
+        /// </summary>
+        internal static XPRMValue Value(XPRMModel model, string name)
+        {
+            return (XPRMValue)model.FindIdentifier(name);
+        }
+
         internal static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "moseltests-" + Path.GetRandomFileName());

@@ -31,10 +31,10 @@ class Program
 
             Console.Write("Model says: " + output);
             Console.WriteLine("Status: " + model.ProblemStatus + ", objective " + model.ObjectiveValue);
-            XPRMArray make = model.FindIdentifier("make").AsArray();
+            XPRMArray make = ((XPRMValue)model.FindIdentifier("make")).AsArray();
             foreach (Product p in products)
                 Console.WriteLine("  make {0,-8} {1,6:0.##}", p.Name, make.GetValue(p.Name).AsMPVar().Solution);
-            Console.WriteLine("Hours used: " + model.FindIdentifier("Time").AsLinCtr().Activity);
+            Console.WriteLine("Hours used: " + ((XPRMValue)model.FindIdentifier("Time")).AsLinCtr().Activity);
         }
     }
 }
