@@ -147,7 +147,7 @@ namespace Mosel.Tests
 
         [Theory]
         [InlineData("from \"dotnet:unbound\"\n  n\n", "has not been bound")]
-        [InlineData("from \"dotnet:writer\"\n  n\n", "")]
+        [InlineData("from \"dotnet:writer\"\n  n\n", "cannot be opened for reading")]
         [InlineData("from \"dotnetraw:bogus\"\n  n as \"vals\"\n", "Unrecognised flag")]
         [InlineData("from \"dotnetraw:\"\n  T as \"noindex,vals\"\n", "1-dimensional")]
         public void DataErrorsEndTheRunWithAMessage(string block, string message)
