@@ -82,6 +82,7 @@ namespace Mosel.Tests
                 XPRMArray D = TestSupport.Value(m, "D").AsArray();
                 Assert.True(D.IsDynamic);
                 Assert.Single(D.TEIndices.Cast<int[]>());
+                Assert.Single(D.Indices.Cast<int[]>());
                 Assert.Equal("only c", D.GetValueAsString("c"));
                 Assert.Equal("D=[(c)=only c]", D.ToString());
 

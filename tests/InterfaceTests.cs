@@ -45,8 +45,9 @@ namespace Mosel.Tests
                 Assert.NotNull(other);
                 Assert.Equal(new[] { 1, 2 }, new[] { show.NbParameters, other.NbParameters }.OrderBy(n => n).ToArray());
                 Assert.Null(other.Next());
-                XPRMLocation at = show.FindLocation();
-                Assert.True(at.Line >= 18 && at.Line <= 21);
+                Assert.Equal(new[] { "i", "is" }, new[] { show.ParameterTypes, other.ParameterTypes }.OrderBy(t => t).ToArray());
+                XPRMLocation at = (show.NbParameters == 1 ? show : other).FindLocation();
+                Assert.Equal(19, at.Line);
                 XPRMProcedure twice = (XPRMProcedure)m.FindIdentifier("twice");
                 Assert.Equal(1, twice.NbParameters);
                 Assert.Equal("real", twice.TypeName);
