@@ -248,6 +248,7 @@ namespace Mosel
         case XPRMVarStruct.REF: return "reference";
         case XPRMVarStruct.ARRAY: return "array";
         case XPRMVarStruct.SET: return "set";
+        case XPRMVarStruct.LIST: return "list";
         // Procedure type 0 means no return value, so it is a procedure; any other type makes it a
         // function.
         case XPRMVarStruct.PROC: return ((type == 0) ? "procedure" : "function");
@@ -410,7 +411,8 @@ namespace Mosel
       if (val == null) val = "";
       // Removes any earlier setting first, so each name appears at most once.
       ResetExecParam(name);
-      string valstr = val.ToString();
+      // Numbers reach the engine in the invariant form, whatever the current culture.
+      string valstr = Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture);
       // A value containing = or ' is double-quoted with = and " escaped; anything else is
       // single-quoted. For example, a=b becomes "a\=b" and 5 becomes '5'.
       if ((valstr.IndexOf("=") >= 0) || (valstr.IndexOf("'") >= 0))
@@ -429,12 +431,12 @@ namespace Mosel
     public void ResetExecParam(string name)
     {
       ExecParams = ExecParams.Trim();
-      int p;
+      int p = ExecParams.IndexOf(name + "=");
       // A match counts only at the start or just after a comma or whitespace, so removing "n" does
-      // not also hit "xn=".
-      if (((p = ExecParams.IndexOf(name + "=")) >= 0)
-          && (p == 0 || (Char.IsWhiteSpace(ExecParams[p - 1])
-              || ExecParams[p - 1] == ',')))
+      // not also hit "xn=": later matches are tried until one stands there.
+      while (p > 0 && !(Char.IsWhiteSpace(ExecParams[p - 1]) || ExecParams[p - 1] == ','))
+        p = ExecParams.IndexOf(name + "=", p + 1);
+      if (p >= 0)
       { 
         // qnext starts at the first character of the value, just past the '='.
         int qnext = p + name.Length + 1;
@@ -463,11 +465,11 @@ namespace Mosel
         }
         // 'Raw' value: Next parameter end is next comma
         if (qnext > 0) qnext = ExecParams.IndexOf(',', qnext);
-        // If no comma follows, the entry was the last one and is cut off; if it was the first, it
-        // is dropped along with its trailing comma; otherwise the two sides are joined at the next
-        // comma.
+        // If no comma follows, the entry was the last one and is cut off (all of it when it was also
+        // the first); if it was the first, it is dropped along with its trailing comma; otherwise
+        // the two sides are joined at the next comma.
         if (qnext < 0)
-          ExecParams = ExecParams.Substring(0, p + 1);
+          ExecParams = (p == 0) ? "" : ExecParams.Substring(0, p + 1);
         else if (p == 0)
           ExecParams = ExecParams.Substring(qnext + 1);
         else

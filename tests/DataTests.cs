@@ -87,6 +87,7 @@ namespace Mosel.Tests
                 Assert.Equal("D=[(c)=only c]", D.ToString());
 
                 XPRMList L = TestSupport.Value(m, "L").AsList();
+                Assert.Equal("list", m.FindIdentifier("L").StructName);
                 Assert.Equal(new[] { 3, 1, 2 }, L.Cast<XPRMValue>().Select(v => v.AsInteger()).ToArray());
 
                 XPRMRecord p = TestSupport.Value(m, "p").AsRecord();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -150,27 +151,38 @@ namespace Mosel.Tests
             using (XPRM xprm = XPRM.Init())
             {
                 XPRMModel m = TestSupport.Load(xprm,
-                    "model p\n parameters\n  A = 1\n  S = \"x\"\n  T = \"y\"\n end-parameters\n" +
-                    " writeln(A, \"|\", S, \"|\", T)\nend-model\n");
+                    "model p\n parameters\n  A = 1\n  S = \"x\"\n  T = \"y\"\n  R = 0.0\n end-parameters\n" +
+                    " writeln(A, \"|\", S, \"|\", T, \"|\", R)\nend-model\n");
                 m.SetExecParam("A", 7);
                 m.SetExecParam("S", "a=b");
                 m.SetExecParam("T", "it's");
-                Assert.Equal("7|a=b|it's\n", TestSupport.Run(m));
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    m.SetExecParam("R", 2.5);
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
+                Assert.Equal("7|a=b|it's|2.5\n", TestSupport.Run(m));
             }
         }
 
         [Theory]
-        [InlineData("A", "S='s',T='t'")]
-        [InlineData("S", "A='1',T='t'")]
-        [InlineData("T", "A='1',S='s'")]
-        public void ResetExecParamRemovesOneEntry(string name, string rest)
+        [InlineData("A S T", "A", "S='s',T='t'")]
+        [InlineData("A S T", "S", "A='a',T='t'")]
+        [InlineData("A S T", "T", "A='a',S='s'")]
+        [InlineData("A", "A", "")]
+        [InlineData("MAXN N", "N", "MAXN='maxn'")]
+        public void ResetExecParamRemovesOneEntry(string names, string name, string rest)
         {
             using (XPRM xprm = XPRM.Init())
             {
                 XPRMModel m = TestSupport.Load(xprm, "model p\nend-model\n");
-                m.SetExecParam("A", 1);
-                m.SetExecParam("S", "s");
-                m.SetExecParam("T", "t");
+                foreach (string n in names.Split(' '))
+                    m.SetExecParam(n, n.ToLower());
                 m.ResetExecParam(name);
                 Assert.Equal(rest, m.ExecParams);
             }
