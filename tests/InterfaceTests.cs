@@ -108,6 +108,11 @@ namespace Mosel.Tests
                 XPRMModel m = TestSupport.Load(xprm,
                     "model fmt\n uses \"mmsystem\"\n realfmt := \"%.2f\"\n writeln(1.5)\nend-model\n");
                 Assert.Equal("1.50\n", TestSupport.Run(m));
+                Assert.Equal(1, sys.NumberOfReferences);
+                XPRMModel m2 = TestSupport.Load(xprm, "model two\n uses \"mmsystem\"\nend-model\n");
+                Assert.Equal(2, sys.NumberOfReferences);
+                m2.Dispose();
+                Assert.Equal(1, sys.NumberOfReferences);
                 XPRMParameter realfmt = sys.Parameters["realfmt"];
                 Assert.Equal("%.2f", realfmt.GetValue(m).AsString());
                 Assert.Throws<XPRMException>(() => realfmt.Value);
@@ -115,6 +120,29 @@ namespace Mosel.Tests
                 Assert.Equal(new[] { "dotnet", "dotnetraw" },
                     xprm.FindModule("mmdotnet").IODrivers.Cast<XPRMIODriver>().Select(d => d.Name).OrderBy(n => n).ToArray());
                 Assert.Contains("dotnet", xprm.IODrivers.Cast<XPRMIODriver>().Select(d => d.Name));
+            }
+        }
+
+        [Fact]
+        public void UnusedModulesAreUnloaded()
+        {
+            using (XPRM xprm = XPRM.Init())
+            {
+                const string source = "model used\n uses \"mmxprs\"\nend-model\n";
+                xprm.SetAutoUnloadModules(false);
+                TestSupport.Load(xprm, source).Dispose();
+                Assert.Equal(0, xprm.FindModule("mmxprs").NumberOfReferences);
+                xprm.FlushModules();
+                Assert.Throws<XPRMNotFoundException>(() => xprm.FindModule("mmxprs"));
+
+                xprm.SetAutoUnloadModules(true);
+                XPRMModel m = TestSupport.Load(xprm, source);
+                xprm.FindModule("mmxprs");
+                m.Dispose();
+                Assert.Throws<XPRMNotFoundException>(() => xprm.FindModule("mmxprs"));
+                m = TestSupport.Load(xprm, source);
+                m.Run();
+                Assert.Equal(XPRMRunResult.RT_OK, m.ExecStatus);
             }
         }
 

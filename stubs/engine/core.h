@@ -209,6 +209,7 @@ const char *env_workdir(void);                  /* "" = process cwd */
 /* modules: the loaded-module table; built in: mmsystem, mmxprs; mmdotnet from the helper */
 int dso_find(const char *name);                 /* index >= 0, or -1 */
 int dso_load(const char *name);                 /* loads a built-in; index or -1 */
+void dso_ref(const char *name, int delta);      /* a loaded model's reference: +1 or -1 */
 const char *dso_name(int dso);
 int dso_version(int dso);
 int dso_param_find(const char *name, int *code); /* module parameter -> index in Model.dsopar, -1 */

@@ -200,8 +200,21 @@ int dso_find(const char *name)
   return i;
 }
 
-/* loads a built-in (or finds a registered module) for a model: counts a reference */
+/* loads a built-in (or finds a registered module) for a model being compiled or loaded */
 int dso_load(const char *name)
+{
+  int i;
+
+  pthread_mutex_lock(&env_lock);
+  i = dso_index_any(name);
+  if(i >= 0) dsos[i].loaded = 1;
+  pthread_mutex_unlock(&env_lock);
+  return i;
+}
+
+/* a loaded model takes (1) or gives back (-1) its reference on a module it uses; with
+   auto-unload on, a built-in whose count falls back to 0 is unloaded */
+void dso_ref(const char *name, int delta)
 {
   int i;
 
@@ -209,11 +222,10 @@ int dso_load(const char *name)
   i = dso_index_any(name);
   if(i >= 0)
   {
-    dsos[i].loaded = 1;
-    dsos[i].nref++;
+    dsos[i].nref += delta;
+    if(dsos[i].nref == 0 && autounload && i < NBUILTIN) dsos[i].loaded = 0;
   }
   pthread_mutex_unlock(&env_lock);
-  return i;
 }
 
 const char *dso_name(int dso)

@@ -23,7 +23,7 @@ XPRM_EXPORT void *XPRMloadmodsec(const char *bname, const char *intname, const c
 {
   Stream *s;
   char *buf;
-  int len, date, rc;
+  int len, date, rc, i;
   const char *syscom, *usrcom, *srcname, *text;
   Lang *L;
   Model *m;
@@ -67,6 +67,7 @@ XPRM_EXPORT void *XPRMloadmodsec(const char *bname, const char *intname, const c
   m->types = L->types;
   m->ntypes = L->ntypes;
   m->lang = L;
+  for (i = 0; i < L->ndeps; i++) dso_ref(L->deps[i], 1);
   dso_param_defaults(m);
   run_resetvals(m);
   return m;
@@ -74,6 +75,7 @@ XPRM_EXPORT void *XPRMloadmodsec(const char *bname, const char *intname, const c
 
 XPRM_EXPORT int XPRMunloadmod(Model *m)
 {
+  int i;
   if (!m || !m->lang) return 1;
   if (m->running)
   {
@@ -82,6 +84,7 @@ XPRM_EXPORT int XPRMunloadmod(Model *m)
   }
   io_model_close(m);
   sv_reset(m);
+  for (i = 0; i < LANG(m)->ndeps; i++) dso_ref(LANG(m)->deps[i], -1);
   /* the memory of the model is kept: objects handed out stay readable */
   return 0;
 }
