@@ -27,7 +27,7 @@ namespace Mosel.Tests
             "  i: integer\n  r: real\n  s: string\n  b: boolean\n" +
             " end-declarations\n" +
             " S := {\"a\", \"b\", \"c\"}\n" +
-            " R := 1..4\n" +
+            " R := 1..4\n finalize(R)\n" +
             " forall(k in S) A(k) := getsize(S) * 1.5\n" +
             " A(\"b\") := 2.25\n" +
             " forall(k in S, j in 1..3) T(k, j) := j * 10\n" +
@@ -62,8 +62,11 @@ namespace Mosel.Tests
                 Assert.Equal("b", S.GetAsString(S.GetIndex("b")));
                 Assert.False(S.IsRange);
                 Assert.True(S.IsDynamic);
+                Assert.False(S.IsFixed);
                 XPRMSet R = TestSupport.Value(m, "R").AsSet();
                 Assert.True(R.IsRange);
+                Assert.True(R.IsFixed);
+                Assert.False(R.IsDynamic);
                 Assert.Equal(new[] { 1, 2, 3, 4 }, R.GetValuesAsIntegers());
 
                 XPRMArray A = TestSupport.Value(m, "A").AsArray();
@@ -82,7 +85,7 @@ namespace Mosel.Tests
                 XPRMArray D = TestSupport.Value(m, "D").AsArray();
                 Assert.True(D.IsDynamic);
                 Assert.Single(D.TEIndices.Cast<int[]>());
-                Assert.Single(D.Indices.Cast<int[]>());
+                Assert.Equal(3, D.Indices.Count);
                 Assert.Equal("only c", D.GetValueAsString("c"));
                 Assert.Equal("D=[(c)=only c]", D.ToString());
 

@@ -100,7 +100,7 @@ namespace Mosel.Tests
         {
             using (XPRM xprm = XPRM.Init())
             {
-                double[] outv = new double[3];
+                double[] outv = new double[3], outd = new double[2];
                 Result res = new Result();
                 xprm.Bind("vals", new double[] { 1.5, 2.5, 3.5 });
                 xprm.Bind("nums", new List<int> { 4, 5 });
@@ -108,25 +108,28 @@ namespace Mosel.Tests
                 xprm.Bind("items", new List<Item> { new Item { name = "u", qty = 10 }, new Item { name = "v", qty = 20 } });
                 xprm.Bind("cfg", new Config());
                 xprm.Bind("outv", outv);
+                xprm.Bind("outd", outd);
                 xprm.Bind("res", res);
                 XPRMModel m = TestSupport.Load(xprm,
                     "model raw\n declarations\n" +
                     "  V: array(1..3) of real\n  L: list of integer\n  Lim: list of integer\n" +
                     "  Names: set of string\n  Price: array(Names) of real\n  Qty: array(Names) of integer\n" +
-                    "  total: real\n" +
+                    "  total: real\n  D: dynamic array(Names) of real\n" +
                     " end-declarations\n" +
                     " initializations from \"dotnetraw:\"\n" +
                     "  V as \"noindex,vals\"\n  L as \"nums\"\n  Lim as \"cfg.limits\"\n" +
                     "  Price as \"prices(Key,Value)\"\n  Qty as \"items(name,qty)\"\n" +
                     " end-initializations\n" +
                     " total := sum(n in Names) Price(n) * Qty(n) + sum(i in 1..3) V(i) + sum(i in L) i + sum(i in Lim) i\n" +
-                    " forall(i in 1..3) V(i) := V(i) * 2\n" +
-                    " initializations to \"dotnetraw:\"\n  V as \"noindex,outv\"\n  total as \"res.total\"\n end-initializations\n" +
+                    " forall(i in 1..3) V(i) := V(i) * 2\n D(\"v\") := 4\n" +
+                    " initializations to \"dotnetraw:\"\n  V as \"noindex,outv\"\n  total as \"res.total\"\n" +
+                    "  D as \"noindex,all,outd\"\n end-initializations\n" +
                     "end-model\n");
                 m.Run();
                 Assert.Equal(XPRMRunResult.RT_OK, m.ExecStatus);
                 Assert.Equal(80 + 7.5 + 9 + 17, res.total);
                 Assert.Equal(new[] { 3.0, 5.0, 7.0 }, outv);
+                Assert.Equal(new[] { 0.0, 4.0 }, outd);
             }
         }
 
@@ -150,14 +153,17 @@ namespace Mosel.Tests
         [InlineData("from \"dotnet:writer\"\n  n\n", "cannot be opened for reading")]
         [InlineData("from \"dotnetraw:bogus\"\n  n as \"vals\"\n", "Unrecognised flag")]
         [InlineData("from \"dotnetraw:\"\n  T as \"noindex,vals\"\n", "1-dimensional")]
+        [InlineData("from \"dotnetraw:\"\n  V as \"keys(Key,Value)\"\n", "Error adding item to index set")]
         public void DataErrorsEndTheRunWithAMessage(string block, string message)
         {
             using (XPRM xprm = XPRM.Init())
             {
                 xprm.Bind("writer", new StringWriter());
                 xprm.Bind("vals", new double[] { 1, 2 });
+                xprm.Bind("keys", new Dictionary<int, double> { { 7, 1.0 } });
                 XPRMModel m = TestSupport.Load(xprm,
-                    "model bad\n declarations\n  n: integer\n  T: array(1..2, 1..2) of real\n end-declarations\n" +
+                    "model bad\n declarations\n  n: integer\n  T: array(1..2, 1..2) of real\n  V: array(1..3) of real\n" +
+                    " end-declarations\n" +
                     " initializations " + block + " end-initializations\nend-model\n");
                 StringWriter errors = new StringWriter();
                 m.SetDefaultStream(XPRMStreamType.F_ERROR, errors);

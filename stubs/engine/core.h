@@ -267,6 +267,7 @@ int set_size(Set *s);
 int set_first(Set *s);
 int set_last(Set *s);
 void set_clear(Set *s);
+void set_finalize(Set *s);                      /* fixed (F_FIN), no longer dynamic */
 Array *arr_new(Model *m, int type, int elcode, int dim, Set **sets);
 Val *arr_cell(Model *m, Array *a, const int *ndx, int create); /* NULL if absent and !create;
                                      dense arrays read absent cells as created defaults */

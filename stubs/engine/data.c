@@ -315,6 +315,12 @@ int set_get(Set *s, int ndx, Val *v)
   return 1;
 }
 
+void set_finalize(Set *s)
+{
+  if (s)
+    s->type = (s->type & ~G_DYN) | F_FIN;
+}
+
 void set_clear(Set *s)
 {
   if (s == NULL)
@@ -451,7 +457,7 @@ int arr_first(Array *a, int *ndx, int trueonly)
 {
   if (a == NULL)
     return 1;
-  if (trueonly || ARR_ISDYN(a))
+  if (trueonly)
   {
     if (a->n == 0)
       return 1;
@@ -467,7 +473,7 @@ int arr_next(Array *a, int *ndx, int trueonly)
   int found, pos;
   if (a == NULL || a->dim == 0)
     return 1;
-  if (trueonly || ARR_ISDYN(a))
+  if (trueonly)
   {
     pos = arr_search(a, ndx, &found);
     if (found)
@@ -793,7 +799,8 @@ static void sb_val(SB *sb, Model *m, int code, Val v, int data)
       return;
     }
     ndx = xcalloc(a->dim, sizeof(int));
-    if (arr_first(a, ndx, data) == 0)
+    /* data, and any dynamic array: the cells that exist */
+    if (arr_first(a, ndx, data || ARR_ISDYN(a)) == 0)
       do
       {
         Val *c = arr_find(a, ndx), dv;
@@ -821,7 +828,7 @@ static void sb_val(SB *sb, Model *m, int code, Val v, int data)
         }
         else
           sb_val(sb, m, a->elcode, *c, data);
-      } while (arr_next(a, ndx, data) == 0);
+      } while (arr_next(a, ndx, data || ARR_ISDYN(a)) == 0);
     free(ndx);
     sb_puts(sb, "]");
     return;
@@ -965,14 +972,6 @@ XPRM_EXPORT int XPRMgetlastarrentry(Array *a, int *ndx)
   int d;
   if (a == NULL || (a->dim > 0 && ndx == NULL))
     return 1;
-  if (ARR_ISDYN(a))
-  {
-    if (a->n == 0)
-      return 1;
-    if (a->dim > 0)
-      memcpy(ndx, a->cells[a->n - 1].ndx, a->dim * sizeof(int));
-    return 0;
-  }
   for (d = 0; d < a->dim; d++)
   {
     if (set_size(a->sets[d]) == 0)
@@ -1143,6 +1142,9 @@ XPRM_EXPORT int XPRMni_addelset(void *ctx, void *set, Val *v, int *ndx)
   (void)ctx;
   if (set == NULL || v == NULL)
     return 1;
+  /* a set that is not dynamic takes no new element */
+  if (!(((Set *)set)->type & G_DYN) && !set_lookup(set, *v, &k))
+    return 1;
   k = set_add(set, *v);
   if (ndx)
     *ndx = k;
@@ -1268,8 +1270,7 @@ XPRM_EXPORT int XPRMni_setfieldval(void *ctx, int code, void *rec, int num, Val 
 XPRM_EXPORT void XPRMni_fnlset(void *ctx, void *set)
 {
   (void)ctx;
-  if (set)
-    ((Set *)set)->type |= F_FIN;
+  set_finalize(set);
 }
 
 XPRM_EXPORT int XPRMni_beginarrinit(void *ctx, void *arr)

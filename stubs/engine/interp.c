@@ -352,6 +352,7 @@ static Val builtin(Run *r, Node *e)
   case B_MINIMIZE: case B_MAXIMIZE:
     r->probstat = sv_optimize(r->m, tolin(r, a, t), e->op == B_MAXIMIZE);
     break;
+  case B_FINALIZE: set_finalize(a.p); break;
   }
   return v;
 }
@@ -648,6 +649,7 @@ static void assign(Run *r, Node *s)
   if (STR(t) == S_SET)
   {
     Set *d = dst->p, *src = need(r, v.p, rhs);
+    if (d->type & F_FIN) rfail(r, RT_ERROR, s, "a finalized set cannot change");
     if (d == src) return;
     if (s->op == ':') set_clear(d);
     set_addall(d, src);

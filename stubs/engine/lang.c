@@ -977,7 +977,7 @@ static struct { const char *name; int op, nargs, mod; } builtins[] = {
   { "strlen", B_STRLEN, 1, 0 }, { "getdual", B_GETDUAL, 1, 0 }, { "getslack", B_GETSLACK, 1, 0 },
   { "getact", B_GETACT, 1, 0 }, { "getrcost", B_GETRCOST, 1, 0 },
   { "getprobstat", B_GETPROBSTAT, 0, 1 }, { "minimize", B_MINIMIZE, 1, 1 },
-  { "maximize", B_MAXIMIZE, 1, 1 }, { NULL, 0, 0, 0 } };
+  { "maximize", B_MAXIMIZE, 1, 1 }, { "finalize", B_FINALIZE, 1, 0 }, { NULL, 0, 0, 0 } };
 
 static int find_builtin(Cx *c, const char *name)
 {
@@ -1252,6 +1252,9 @@ static int chk_builtin(Cx *c, Node *e, int bi)
   case B_GETPROBSTAT: return T_INT;
   case B_MINIMIZE: case B_MAXIMIZE:
     if (!IS_LIN(t) && !IS_NUM(t)) mismatch(c, e->line, T_LINCTR, t);
+    return T_NOT;
+  case B_FINALIZE:
+    if (STR(t) != S_SET) SEMERR(c, e->line, "finalize: set expected");
     return T_NOT;
   }
   return TY_ERR;
@@ -1586,7 +1589,8 @@ static void chk_stmt(Cx *c, Node *s)
         s->proc = a->k == K_PCALL ? a->proc : NULL;
         s->args = a->args;
         s->name = a->name;
-        if (a->k == K_BUILTIN || (a->k == K_PCALL && !a->proc && a->op != B_MINIMIZE && a->op != B_MAXIMIZE))
+        if (a->k == K_BUILTIN || (a->k == K_PCALL && !a->proc && a->op != B_MINIMIZE && a->op != B_MAXIMIZE &&
+                                   a->op != B_FINALIZE))
           SEMERR(c, s->line, "'%s' is not a procedure", a->name);
         break;
       }
