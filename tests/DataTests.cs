@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Mosel;
 using Xunit;
 
@@ -126,6 +127,53 @@ namespace Mosel.Tests
                 Assert.Throws<XPRMException>(() => T.GetValue("a"));
                 Assert.Throws<XPRMException>(() => T.GetValue(new object(), 1));
                 Assert.Throws<XPRMException>(() => m.FindTypeCode("nosuchtype"));
+            }
+        }
+
+        /// <summary>
+        /// Runs the next action at each breakpoint, then continues.
+        /// </summary>
+        class OnBreak : XPRMDebugger
+        {
+            internal Queue<Action> Actions = new Queue<Action>();
+
+            public XPRMLocation Debug(XPRMRunResult vmstat, XPRMLocation loc)
+            {
+                Actions.Dequeue()();
+                return XPRMLocation.DBG_CONT;
+            }
+        }
+
+        [Fact]
+        public void MemoryBlockIsWrittenAndRefreshedDuringARun()
+        {
+            const string source =
+                "model mem\n" +                   // 1
+                " declarations\n" +               // 2
+                "  B: memblk\n" +                 // 3
+                " end-declarations\n" +           // 4
+                " B := \"abc\"\n" +               // 5
+                " writeln(B)\n" +                 // 6
+                " B := \"longer text\"\n" +       // 7
+                " writeln(B)\n" +                 // 8
+                "end-model\n";
+            using (XPRM xprm = XPRM.Init())
+            {
+                XPRMModel m = TestSupport.Load(xprm, source);
+                OnBreak onBreak = new OnBreak();
+                m.Debugger = onBreak;
+                m.SetBreakpoint(DebugTests.At(m, 6));
+                m.SetBreakpoint(DebugTests.At(m, 8));
+                XPRMMemBlock B = null;
+                onBreak.Actions.Enqueue(() => { B = (XPRMMemBlock)m.FindIdentifier("B"); B.Value[0] = (byte)'x'; B.Update(); });
+                onBreak.Actions.Enqueue(() => B.Refresh());
+                Assert.Equal("xbc\nlonger text\n", TestSupport.Run(m));
+                Assert.Equal("longer text", Encoding.UTF8.GetString(B.Value));
+
+                XPRMMemBlock after = (XPRMMemBlock)m.FindIdentifier("B");
+                Assert.Equal(Encoding.UTF8.GetBytes("longer text"), after.Value);
+                Assert.Equal("B=Memory block - size 11 bytes.", after.ToString());
+                Assert.Contains(m.Identifiers.Cast<XPRMIdentifier>(), id => id is XPRMMemBlock && id.Name == "B");
             }
         }
     }

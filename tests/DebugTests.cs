@@ -38,7 +38,7 @@ namespace Mosel.Tests
             }
         }
 
-        static XPRMLocation At(XPRMModel m, int line)
+        internal static XPRMLocation At(XPRMModel m, int line)
         {
             for (int i = 1; i <= m.LastLineIndex; i++)
                 if (m.GetLocation(i).Line == line)

@@ -59,6 +59,7 @@ typedef union Val
 #define S_SET     0x3000
 #define S_LIST    0x4000
 #define S_PROC    0x5000
+#define S_MEM     0x7000
 #define S_NTYP    0x9000
 #define S_REC     0xA000
 #define S_PROB    0xB000
@@ -163,6 +164,12 @@ typedef struct Text
 {
   const char *s;
 } Text;
+
+typedef struct MemBlk       /* a memory block: this descriptor stays at one address */
+{
+  void *blkptr;             /* the bytes (NULL when empty) */
+  unsigned int size;        /* 32 bits, as src/DllImports.cs XPRMmemblk */
+} MemBlk;
 
 /* ---- streams ---- */
 typedef struct Stream Stream;

@@ -565,6 +565,9 @@ Val val_new(Model *m, int code)
   case S_REC:
     v.p = rec_new(m, type_get(m, TYP(code)));
     return v;
+  case S_MEM:
+    v.p = xcalloc(1, sizeof(MemBlk));
+    return v;
   }
   switch (TYP(code))
   {

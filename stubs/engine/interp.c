@@ -147,6 +147,12 @@ static void sb_val(Run *r, SB *b, Val v, int ty)
   case T_BOOL: sb_add(b, v.b ? "true" : "false", -1); return;
   case T_STRING: case T_TEXT: sb_add(b, sval(v, ty), -1); return;
   case T_REAL: sb_add(b, val_tostr(r->m, T_REAL, v, buf, sizeof(buf)), -1); return;
+  case S_MEM:
+  {
+    MemBlk *mb = v.p;
+    if (mb->size) sb_add(b, mb->blkptr, (int)mb->size);
+    return;
+  }
   default:
   {
     char *big = malloc(1 << 16);
@@ -678,6 +684,14 @@ static void assign(Run *r, Node *s)
       free(b);
     }
   }
+  else if (t == S_MEM)
+  {
+    MemBlk *mb = dst->p;
+    const char *x = sval(v, u);
+    mb->size = (unsigned int)strlen(x);
+    mb->blkptr = realloc(mb->blkptr, mb->size + 1);
+    memcpy(mb->blkptr, x, mb->size + 1);
+  }
   else if (IS_REC(t))
   {
     Record *d = dst->p, *src = need(r, v.p, rhs);
@@ -740,6 +754,7 @@ static int obj_clear(Model *m, int ty, Val *v)
   else if (STR(ty) == S_LIST) list_clear(v->p);
   else if (STR(ty) == S_ARRAY) ((Array *)v->p)->n = 0;
   else if (ty == T_TEXT) ((Text *)v->p)->s = str_intern("");
+  else if (ty == S_MEM) ((MemBlk *)v->p)->size = 0;
   else if (ty == T_LINCTR)
   {
     LinCtr *l = v->p;

@@ -1072,6 +1072,7 @@ static const char *tyname(Cx *c, int ty, char *buf)
   if (ty == TY_CTR) return "constraint";
   if (ty >= 0 && ty <= T_LINCTR) return b[ty];
   if (ty == T_TEXT) return "text";
+  if (ty == S_MEM) return "memblk";
   if (IS_REC(ty))
   {
     int k = TYP(ty) - T_USER0;
@@ -1115,6 +1116,11 @@ static int ty_of(Cx *c, Node *t, Sym *s, int infield)
     e = find_rectype(c->L, t->name);
     if (e >= 0) return e;
     if (!strcmp(t->name, "text")) return T_TEXT;
+    if (!strcmp(t->name, "memblk"))
+    {
+      if (!s || infield) SEMERR(c, t->line, "memblk not allowed here");
+      return S_MEM;
+    }
     SEMERR(c, t->line, "unknown type '%s'", t->name);
     break;
   case TB_ARRAY:
@@ -1156,6 +1162,7 @@ static int chk_val(Cx *c, Node *e)
 /* can a value of type 'from' be stored in / passed as 'to' */
 static int assignable(int to, int from)
 {
+  if (to == S_MEM) return from == T_STRING;
   if (to == from) return 1;
   if (to == T_REAL && from == T_INT) return 1;
   if ((to == T_STRING && from == T_TEXT) || (to == T_TEXT && from == T_STRING)) return 1;

@@ -158,6 +158,7 @@ XPRM_EXPORT int XPRMfindident(Model *m, const char *name, Val *v)
     v->p = s->proc;
     return s->code;
   case SY_VAR: case SY_CONST: case SY_PARAM:
+    if (STR(s->code) == S_MEM && !s->v.p) s->v = val_new(m, S_MEM);   /* before a run */
     *v = s->v;
     if (STR(s->code) == S_SET && s->v.p) return S_SET | ((Set *)s->v.p)->type;
     return s->code;
