@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Mosel;
 using Xunit;
 
@@ -86,6 +87,53 @@ namespace Mosel.Tests
                 m.Run();
                 Assert.Equal(4, m.ObjectiveValue, 6);
                 Assert.False(m.ProblemIsValid);
+            }
+        }
+
+        [Fact]
+        public void ProblemInstancesKeepTheirOwnSolution()
+        {
+            using (XPRM xprm = XPRM.Init())
+            {
+                XPRMModel m = TestSupport.Load(xprm,
+                    "model two\n uses \"mmxprs\", \"mmsystem\"\n declarations\n  x, y: mpvar\n  P, Q: mpproblem\n" +
+                    "  t: text\n end-declarations\n x + y <= 4\n x + 3*y <= 6\n maximize(2*x + 3*y)\n" +
+                    " with P do\n  x + y >= 3\n  y >= 1\n  minimize(x + 2*y)\n end-do\n" +
+                    " with Q do\n  x >= 5\n  x <= 3\n  minimize(x)\n end-do\nend-model\n");
+                m.Run();
+                XPRMMPVar x = TestSupport.Value(m, "x").AsMPVar(), y = TestSupport.Value(m, "y").AsMPVar();
+                Assert.Equal(XPRMProblemStatus.PB_OPTIMAL, m.ProblemStatus);
+                Assert.Equal(9, m.ObjectiveValue, 6);
+                Assert.Contains("P", m.Identifiers.Cast<XPRMIdentifier>().Select(i => i.Name));
+
+                XPRMProblem p = (XPRMProblem)m.FindIdentifier("P");
+                m.SelectProblem(p);
+                Assert.Equal(XPRMProblemStatus.PB_OPTIMAL, m.ProblemStatus);
+                Assert.Equal(4, m.ObjectiveValue, 6);
+                Assert.Equal(2, x.Solution, 6);
+                Assert.Equal(1, y.Solution, 6);
+                string lp = Path.Combine(TestSupport.TempDir(), "p.lp");
+                m.ExportProblem("", lp);
+                Assert.Contains(">= 3", File.ReadAllText(lp));
+                Assert.DoesNotContain("<= 6", File.ReadAllText(lp));
+
+                m.SelectProblem((XPRMProblem)m.FindIdentifier("Q"));
+                Assert.Equal(XPRMProblemStatus.PB_INFEASIBLE, m.ProblemStatus);
+                m.SelectMainProblem();
+                Assert.Equal(XPRMProblemStatus.PB_OPTIMAL, m.ProblemStatus);
+                Assert.Equal(3, x.Solution, 6);
+                Assert.Equal(9, m.ObjectiveValue, 6);
+
+                string[] comps = { "mpproblem", "mpproblem.mmxprs" };
+                Assert.Equal(comps, p.Components.Cast<XPRMNativeType>().Select(c => c.Name));
+                XPRMUserType pt = (XPRMUserType)m.ExpandType(p.TypeCode);
+                Assert.True(pt.IsProblem);
+                Assert.Equal(comps, pt.Components.Cast<XPRMNativeType>().Select(c => c.Name));
+                Assert.True(((XPRMNativeType)xprm.FindModule("mmxprs").Types["mpproblem.mmxprs"]).IsProblem);
+
+                XPRMException e = Assert.Throws<XPRMException>(
+                    () => m.SelectProblem(TestSupport.Value(m, "t").AsExternal()));
+                Assert.Equal("Failed to select problem", e.Message);
             }
         }
 

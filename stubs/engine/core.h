@@ -51,6 +51,8 @@ typedef union Val
 #define T_MPVAR   5
 #define T_LINCTR  6
 #define T_TEXT    0x10      /* native type 'text' of mmsystem (number is global) */
+#define T_PROB    0x11      /* the problem type 'mpproblem' (number is global) */
+#define T_PBXPRS  0x12      /* problem component of mmxprs: native type 'mpproblem.mmxprs' */
 #define T_USER0   0x20      /* first number of a model's own types (records) */
 
 #define S_CONST   0x0000
@@ -304,6 +306,9 @@ void sv_setctr(Model *m, LinCtr *c, int sense);  /* c becomes a constraint of m'
 int sv_optimize(Model *m, LinCtr *obj, int maximize);     /* problem status bits */
 double sv_objval(Model *m);
 void sv_reset(Model *m);                         /* drops the problem (reset/unload) */
+void *sv_newprob(Model *m);                      /* a problem of m besides the main problem */
+void *sv_setcur(Model *m, void *pb);             /* makes pb (NULL: main) current; the old one */
+int sv_probstat(Model *m);                       /* status bits of the current problem */
 
 /* ======================================================================== */
 /* lang.c / interp.c / model.c                                              */
@@ -325,6 +330,7 @@ int XPRMstub_compile(const char *options, const char *src, const char *dest, con
  * mmxprs    version 1.0.0, number 2
  *   constant  OPTIMAL : integer = 2
  *   procedure minimize(l: linctr), maximize(l: linctr)  (partyp "l", nbpar 1, type 0)
+ *   type      mpproblem.mmxprs  (number T_PBXPRS, flags 0x200 = PROB): its problem component
  *   parameter maxtime : integer = 0    (Model.dsopar[DSOPAR_MAXTIME]; GLPK time limit in
  *             seconds, 0 = none)
  * mmdotnet  registered by the helper through XPRMni_regmodule, number 3: drivers dotnet,

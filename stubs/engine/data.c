@@ -574,6 +574,7 @@ Val val_new(Model *m, int code)
   case T_MPVAR: v.p = sv_newvar(m); break;
   case T_LINCTR: v.p = le_new(); break;
   case T_TEXT: v.p = text_new(""); break;
+  case T_PROB: v.p = sv_newprob(m); break;
   default:
     if (TYP(code) >= T_USER0)
       v.p = rec_new(m, type_get(m, TYP(code)));
@@ -1070,6 +1071,17 @@ XPRM_EXPORT int XPRMgettypeprop(Model *m, int code, int what, Val *res)
     }
     return 1;                   /* no expansion: text values are external to the C# side */
   }
+  if (t == T_PROB || t == T_PBXPRS)
+  {
+    /* the problem type expands to S_PROB; its mmxprs component is a native type */
+    switch (what)
+    {
+    case 0: res->s = t == T_PROB ? "mpproblem" : "mpproblem.mmxprs"; return 0;
+    case 1: res->i = t == T_PROB ? 0x263 : 0x200; return 0;
+    case 2: if (t == T_PROB) { res->i = S_PROB | T_PROB; return 0; } break;
+    }
+    return 1;                   /* mpproblem.mmxprs has no expansion: a native type */
+  }
   td = type_get(m, t);
   if (td == NULL)
     return 1;
@@ -1092,6 +1104,10 @@ XPRM_EXPORT int XPRMfindtypecode(Model *m, const char *name)
       return k;
   if (strcmp(name, "text") == 0)
     return T_TEXT;
+  if (strcmp(name, "mpproblem") == 0)
+    return T_PROB;
+  if (strcmp(name, "mpproblem.mmxprs") == 0)
+    return T_PBXPRS;
   if (m != NULL && m->types != NULL)
     for (k = 0; k < m->ntypes; k++)
       if (m->types[k].name && strcmp(m->types[k].name, name) == 0)

@@ -132,6 +132,9 @@ static const DsoParam sys_params[] = {
 static const DsoConst xprs_consts[] = {
   {"OPTIMAL", T_INT, {.i = 2}},
 };
+static const DsoType xprs_types[] = {
+  {"mpproblem.mmxprs", T_PBXPRS, 0x200},   /* PROB: the problem component of mmxprs */
+};
 static const DsoProc xprs_procs[] = {
   {"minimize", "l", 1, 0},
   {"maximize", "l", 1, 0},
@@ -146,7 +149,7 @@ static Dso dsos[MAXDSO] = {
   {"mmsystem", 1, 1000000, 1, 0, 0, "built-in module of the stand-in engine", NULL, 0,
    sys_consts, 1, sys_types, 1, sys_procs, 1, sys_params, 1, NULL, 0},
   {"mmxprs", 2, 1000000, 1, 0, 0, "built-in module of the stand-in engine", NULL, 0,
-   xprs_consts, 1, NULL, 0, xprs_procs, 2, xprs_params, 1, NULL, 0},
+   xprs_consts, 1, xprs_types, 1, xprs_procs, 2, xprs_params, 1, NULL, 0},
 };
 static int ndso = NBUILTIN;
 

@@ -52,7 +52,7 @@ static Val dflt(int ty)
 
 static int is_obj(int ty)
 {
-  return STR(ty) || ty == T_MPVAR || ty == T_LINCTR || ty == T_TEXT || IS_REC(ty);
+  return STR(ty) || ty == T_MPVAR || ty == T_LINCTR || ty == T_TEXT || ty == T_PROB || IS_REC(ty);
 }
 
 static const char *sval(Val v, int ty)
@@ -348,7 +348,7 @@ static Val builtin(Run *r, Node *e)
     }
     break;
   case B_GETOBJVAL: v.r = sv_objval(r->m); break;
-  case B_GETPROBSTAT: v.i = r->probstat & 0x0E; break;
+  case B_GETPROBSTAT: v.i = sv_probstat(r->m) & 0x0E; break;
   case B_MINIMIZE: case B_MAXIMIZE:
     r->probstat = sv_optimize(r->m, tolin(r, a, t), e->op == B_MAXIMIZE);
     break;
@@ -740,6 +740,7 @@ static int obj_clear(Model *m, int ty, Val *v)
   else if (STR(ty) == S_LIST) list_clear(v->p);
   else if (STR(ty) == S_ARRAY) ((Array *)v->p)->n = 0;
   else if (ty == T_TEXT) ((Text *)v->p)->s = str_intern("");
+  else if (ty == T_PROB) ;          /* emptied by sv_reset; the handle stays */
   else if (ty == T_LINCTR)
   {
     LinCtr *l = v->p;
@@ -978,6 +979,13 @@ static void exec(Run *r, Node *s)
       else builtin(r, s);
       break;
     case K_FORALL: loop(r, s->args, s->a, NULL); break;
+    case K_WITH:
+    {
+      void *prev = sv_setcur(r->m, need(r, s->sym->v.p, s));
+      exec(r, s->a);
+      sv_setcur(r->m, prev);
+      break;
+    }
     case K_IF:
       if (eval(r, s->a).b) exec(r, s->b);
       else exec(r, s->c);
@@ -1136,6 +1144,7 @@ int run_model(Model *m, int *result, const char *parlist, DbgCb cb, void *dbgctx
     r->status = RT_OK;
   }
   L->run = NULL;
+  sv_setcur(m, NULL);               /* also after an exit or error inside 'with' */
   for (d = 0; d <= r->depth; d++) free(r->fr[d].slots);
   st = r->status;
   if (result) *result = r->result;

@@ -658,6 +658,15 @@ static Node *p_stmt(Cx *c)
   }
   else if (accept_kw(c, "if"))
     n = p_ifrest(c, line, li);
+  else if (is_kw(c, "with") && c->t[c->pos + 1].k == TK_ID)
+  {
+    n = mk(c, K_WITH, line);
+    c->pos++;
+    n->name = expect_name(c);
+    expect_kw(c, "do");
+    n->a = p_stmts(c);
+    expect_kw(c, "end-do");
+  }
   else if (is_kw(c, "writeln") || is_kw(c, "write"))
   {
     n = mk(c, K_WRITE, line);
@@ -1115,6 +1124,11 @@ static int ty_of(Cx *c, Node *t, Sym *s, int infield)
     e = find_rectype(c->L, t->name);
     if (e >= 0) return e;
     if (!strcmp(t->name, "text")) return T_TEXT;
+    if (!strcmp(t->name, "mpproblem"))
+    {
+      if (!s || infield) SEMERR(c, t->line, "a problem is declared on its own: P: mpproblem");
+      return T_PROB;
+    }
     SEMERR(c, t->line, "unknown type '%s'", t->name);
     break;
   case TB_ARRAY:
@@ -1272,6 +1286,7 @@ static int chk_name(Cx *c, Node *e, int stmt)
     else SEMERR(c, e->line, "unknown identifier '%s'", e->name);
   }
   if (s->kind == SY_TYPE) SEMERR(c, e->line, "'%s' is a type", e->name);
+  if (s->ty == T_PROB) SEMERR(c, e->line, "problem '%s' can only be used in 'with %s do'", e->name, e->name);
   if (s->kind == SY_PROC)
   {
     Proc *p = pick_proc(c, s, e->args, e->line);
@@ -1602,6 +1617,14 @@ static void chk_stmt(Cx *c, Node *s)
     c->nslots = ns;
     break;
   }
+  case K_WITH:
+  {
+    Sym *y = resolve(c, s->name);
+    if (!y || y->kind != SY_VAR || y->ty != T_PROB) SEMERR(c, s->line, "'%s' is not a problem", s->name);
+    s->sym = y;
+    chk_stmts(c, s->a);
+    break;
+  }
   case K_IF:
     if ((t = chk_val(c, s->a)) != T_BOOL) mismatch(c, s->a->line, T_BOOL, t);
     chk_stmts(c, s->b);
@@ -1631,6 +1654,7 @@ static void chk_stmt(Cx *c, Node *s)
         SEMERR(c, a->line, "'%s' cannot be initialized", a->name);
       if (IS_LIN(y->ty) || (STR(y->ty) == S_ARRAY && IS_LIN(TYP(y->ty))))
         SEMERR(c, a->line, "'%s': decision variables and constraints cannot be initialized", a->name);
+      if (y->ty == T_PROB) SEMERR(c, a->line, "'%s': a problem cannot be initialized", a->name);
       a->sym = y;
       if (a->a && (t = chk_val(c, a->a)) != T_STRING) mismatch(c, a->a->line, T_STRING, t);
     }

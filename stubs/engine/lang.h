@@ -55,6 +55,7 @@ enum
   K_INIT,       /* initializations from (op 0) / to (op 1) file a, items args (K_INITEM) */
   K_EXIT,       /* exit(a) */
   K_DECL,       /* declaration of name (op DK_*), type a, value b, fields args */
+  K_WITH,       /* with name (sym: a problem) do a end-do */
   /* others */
   K_ITER,       /* name in a (sym: the index) */
   K_TYPE,       /* op TB_*, a element type, args index specs, name, v.i dynamic */

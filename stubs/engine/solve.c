@@ -51,9 +51,19 @@
  * are not interpreted. Returns 0, 11 (no constraint and no objective yet) or 13 (writing
  * failed).
  *
+ * Problem instances: Model.prob is the main problem; the problems declared `P: mpproblem`
+ * (sv_newprob, the handle is the Prob) are listed in it, with the current one. Constraints
+ * are registered in the current problem (a constraint already in a problem stays there),
+ * and a solve solves the current problem. Each problem keeps a copy of its last solution
+ * (values of its columns and rows); the MPVar/LinCtr objects hold those of the current
+ * problem only: sv_setcur (with P do ... end-do, XPRMselectprob) resets the objects of the
+ * old current problem and loads the copy of the new one. XPRMgetprobstat, XPRMgetobjval,
+ * the solution entry points and XPRMexportprob thus read the current problem.
+ * XPRMgetnextpbcomp lists the base problem (0), then the native types flagged 0x200 of the
+ * modules the model uses (mmxprs: mpproblem.mmxprs).
+ *
  * Not done: the "objective modified" bit 0x20 is never set (objectives are not tracked);
- * only the main problem exists (XPRMselectprob accepts (m, 0, NULL) only, XPRMgetnextpbcomp
- * lists nothing); a run cannot be stopped during the simplex (only maxtime limits it).
+ * a run cannot be stopped during the simplex (only maxtime limits it).
  *
  * Objects are never freed (core.h convention); sv_reset only drops the problem state.
  */
@@ -191,6 +201,13 @@ typedef struct Prob
   int hasobj;               /* an objective was given to a solve */
   int maximize;             /* direction of the last solve */
   LinCtr obj;               /* copy of the objective of the last solve */
+  int nsv, nsc;             /* copy of the last solution: vars[0..nsv-1], ctrs[0..nsc-1] */
+  double *vsol, *vrc;
+  int *cnum;
+  double *cact, *cdual, *cslack;
+  struct Prob **pbs;        /* main problem only: the model's other problems */
+  int npbs, cappbs;
+  struct Prob *cur;         /* main problem only: the current problem (NULL: main) */
 } Prob;
 
 static Prob *__attribute__((noinline)) prob_get(Model *m)
@@ -209,6 +226,20 @@ static Prob *__attribute__((noinline)) prob_get(Model *m)
   p->obj.num = -1;
   m->prob = p;
   return p;
+}
+
+/* the current problem of m (allocated on demand), or NULL */
+static Prob *cur_get(Model *m)
+{
+  Prob *p = prob_get(m);
+  return (p != NULL && p->cur != NULL) ? p->cur : p;
+}
+
+/* the current problem of m if m has a problem state, else NULL */
+static Prob *cur_peek(Model *m)
+{
+  Prob *p = m != NULL ? (Prob *)m->prob : NULL;
+  return (p != NULL && p->cur != NULL) ? p->cur : p;
 }
 
 static int prob_addvar(Prob *p, MPVar *v)
@@ -322,12 +353,19 @@ void le_addle(LinCtr *dst, const LinCtr *src, double f)
 
 void sv_setctr(Model *m, LinCtr *c, int sense)
 {
-  Prob *p = prob_get(m);
-  int k;
+  Prob *p = cur_get(m), *mp = prob_get(m);
+  int k, i;
   if (p == NULL || c == NULL)
     return;
   c->sense = sense;
   k = pm_find(&p->cmap, c);
+  /* a constraint of another problem of m stays in that problem */
+  for (i = -1; k < 0 && i < mp->npbs; i++)
+  {
+    Prob *o = i < 0 ? mp : mp->pbs[i];
+    if (o != p && (k = pm_find(&o->cmap, c)) >= 0)
+      p = o;
+  }
   if (k < 0)
   {
     if (sense == 0)
@@ -541,9 +579,59 @@ static void copy_obj(Prob *p, const LinCtr *obj)
   o->cst = obj->cst;
 }
 
+/* keeps the solution held by the objects of p as p's copy */
+static void save_sol(Prob *p)
+{
+  int j, i;
+  p->nsv = p->nvars;
+  p->nsc = p->nctrs;
+  p->vsol = sv_realloc(p->vsol, ((size_t)p->nsv + 1) * sizeof *p->vsol);
+  p->vrc = sv_realloc(p->vrc, ((size_t)p->nsv + 1) * sizeof *p->vrc);
+  p->cnum = sv_realloc(p->cnum, ((size_t)p->nsc + 1) * sizeof *p->cnum);
+  p->cact = sv_realloc(p->cact, ((size_t)p->nsc + 1) * sizeof *p->cact);
+  p->cdual = sv_realloc(p->cdual, ((size_t)p->nsc + 1) * sizeof *p->cdual);
+  p->cslack = sv_realloc(p->cslack, ((size_t)p->nsc + 1) * sizeof *p->cslack);
+  for (j = 0; j < p->nsv; j++)
+  {
+    p->vsol[j] = p->vars[j]->sol;
+    p->vrc[j] = p->vars[j]->rcost;
+  }
+  for (i = 0; i < p->nsc; i++)
+  {
+    LinCtr *c = p->ctrs[i];
+    p->cnum[i] = c->num;
+    p->cact[i] = c->act;
+    p->cdual[i] = c->dual;
+    p->cslack[i] = c->slack;
+  }
+}
+
+/* the objects of p get p's copy of its solution (load), or no solution (!load) */
+static void load_sol(Prob *p, int load)
+{
+  int j, i;
+  for (j = 0; j < p->nvars; j++)
+  {
+    MPVar *v = p->vars[j];
+    int has = load && j < p->nsv;
+    v->num = has ? j : -1;
+    v->sol = has ? p->vsol[j] : 0.0;
+    v->rcost = has ? p->vrc[j] : 0.0;
+  }
+  for (i = 0; i < p->nctrs; i++)
+  {
+    LinCtr *c = p->ctrs[i];
+    int has = load && i < p->nsc;
+    c->num = has ? p->cnum[i] : -1;
+    c->act = has ? p->cact[i] : 0.0;
+    c->dual = has ? p->cdual[i] : 0.0;
+    c->slack = has ? p->cslack[i] : 0.0;
+  }
+}
+
 int sv_optimize(Model *m, LinCtr *obj, int maximize)
 {
-  Prob *p = prob_get(m);
+  Prob *p = cur_get(m);
   jmp_buf jb;
   glp_prob *volatile lp = NULL;
   int *volatile rows = NULL;
@@ -663,22 +751,27 @@ results:
   sv_glpk_jb = NULL;
   free(rows);
   p->status = status;       /* clears PB_CHG / PB_OBJ */
+  save_sol(p);
   return status;
 }
 
 double sv_objval(Model *m)
 {
-  Prob *p = m != NULL ? (Prob *)m->prob : NULL;
+  Prob *p = cur_peek(m);
   return p != NULL ? p->objval : 0.0;
 }
 
-void sv_reset(Model *m)
+int sv_probstat(Model *m)
 {
-  Prob *p;
+  Prob *p = cur_peek(m);
+  return p != NULL ? p->status : 0;
+}
+
+/* drops the problem state of p; the list of problems of a main problem stays */
+static void prob_clear(Prob *p)
+{
+  Prob keep = *p;
   int i;
-  if (m == NULL || m->prob == NULL)
-    return;
-  p = (Prob *)m->prob;
   for (i = 0; i < p->nvars; i++)
     p->vars[i]->num = -1;
   for (i = 0; i < p->nctrs; i++)
@@ -689,8 +782,68 @@ void sv_reset(Model *m)
   pm_free(&p->cmap);
   free(p->obj.v);
   free(p->obj.c);
-  free(p);
-  m->prob = NULL;
+  free(p->vsol);
+  free(p->vrc);
+  free(p->cnum);
+  free(p->cact);
+  free(p->cdual);
+  free(p->cslack);
+  memset(p, 0, sizeof *p);
+  p->obj.num = -1;
+  p->pbs = keep.pbs;
+  p->npbs = keep.npbs;
+  p->cappbs = keep.cappbs;
+}
+
+/* every problem of m is emptied; the main problem becomes current; problem handles stay */
+void sv_reset(Model *m)
+{
+  Prob *p;
+  int i;
+  if (m == NULL || m->prob == NULL)
+    return;
+  p = (Prob *)m->prob;
+  for (i = 0; i < p->npbs; i++)
+    prob_clear(p->pbs[i]);
+  prob_clear(p);
+}
+
+void *sv_newprob(Model *m)
+{
+  Prob *mp = prob_get(m), *q;
+  if (mp == NULL)
+    return NULL;
+  q = calloc(1, sizeof *q);
+  if (q == NULL)
+  {
+    fprintf(stderr, "engine stand-in: out of memory\n");
+    abort();
+  }
+  q->obj.num = -1;
+  if (mp->npbs == mp->cappbs)
+  {
+    mp->cappbs = mp->cappbs ? mp->cappbs * 2 : 4;
+    mp->pbs = sv_realloc(mp->pbs, (size_t)mp->cappbs * sizeof *mp->pbs);
+  }
+  mp->pbs[mp->npbs++] = q;
+  return q;
+}
+
+void *sv_setcur(Model *m, void *pb)
+{
+  Prob *mp, *old, *q;
+  if (m == NULL || (m->prob == NULL && pb == NULL))
+    return NULL;
+  mp = prob_get(m);
+  old = mp->cur != NULL ? mp->cur : mp;
+  q = pb != NULL ? (Prob *)pb : mp;
+  if (q != old)
+  {
+    load_sol(old, 0);
+    load_sol(q, 1);
+    mp->cur = q == mp ? NULL : q;
+  }
+  return old == mp ? NULL : old;
 }
 
 /* ------------------------------------------------------------------------ */
@@ -698,8 +851,7 @@ void sv_reset(Model *m)
 /* ------------------------------------------------------------------------ */
 XPRM_EXPORT int XPRMgetprobstat(Model *m)
 {
-  Prob *p = m != NULL ? (Prob *)m->prob : NULL;
-  return p != NULL ? p->status : 0;
+  return sv_probstat(m);
 }
 
 XPRM_EXPORT double XPRMgetobjval(Model *m)
@@ -861,7 +1013,7 @@ static int copy_out(Model *m, const char *tmp, const char *fname)
 /* options are not interpreted: the format is always LP */
 XPRM_EXPORT int XPRMexportprob(Model *m, const char *options, const char *fname, void *obj)
 {
-  Prob *p = m != NULL ? (Prob *)m->prob : NULL;
+  Prob *p = cur_peek(m);
   int keepobj = ((intptr_t)obj == 1);
   char tmp[4096];
   const char *td;
@@ -914,21 +1066,61 @@ XPRM_EXPORT int XPRMexportprob(Model *m, const char *options, const char *fname,
 /* ------------------------------------------------------------------------ */
 /* problem selection and components                                          */
 /* ------------------------------------------------------------------------ */
-/* the stand-in has only the main problem: (m, 0, NULL) selects it */
+/* (m, 0, NULL) selects the main problem, (m, problem type, handle) a problem of m */
 XPRM_EXPORT int XPRMselectprob(Model *m, int code, void *pb)
 {
+  Prob *mp;
+  int i;
   if (m == NULL)
     return 1;
-  return (code == 0 && pb == NULL) ? 0 : 1;
+  if (code == 0 && pb == NULL)
+  {
+    sv_setcur(m, NULL);
+    return 0;
+  }
+  mp = (Prob *)m->prob;
+  if (TYP(code) != T_PROB || pb == NULL || mp == NULL)
+    return 1;
+  for (i = 0; i < mp->npbs; i++)
+    if (mp->pbs[i] == pb)
+    {
+      sv_setcur(m, pb);
+      return 0;
+    }
+  return 1;
 }
 
-/* the stand-in has no problem types, so there are no components to list */
+/* env.c, model.c, data.c */
+XPRM_EXPORT void *XPRMfinddso(const char *name);
+XPRM_EXPORT void *XPRMgetnextdsotype(void *dso, void *prev, const char **name, unsigned int *props);
+XPRM_EXPORT void *XPRMgetnextdep(Model *m, void *prev, const char **name, int *version, int *what);
+XPRM_EXPORT int XPRMfindtypecode(Model *m, const char *name);
+
+/* type number of the k-th (k >= 1) problem component of the modules m uses, 0 if none */
+static int pbcomp(Model *m, int k)
+{
+  void *d = NULL, *dso, *t;
+  const char *name, *tn;
+  unsigned int fl;
+  while ((d = XPRMgetnextdep(m, d, &name, NULL, NULL)) != NULL)
+    if ((dso = XPRMfinddso(name)) != NULL)
+      for (t = NULL; (t = XPRMgetnextdsotype(dso, t, &tn, &fl)) != NULL;)
+        if ((fl & 0x200) && --k == 0)
+        {
+          int c = XPRMfindtypecode(m, tn);
+          return c > 0 ? c : 0;
+        }
+  return 0;
+}
+
+/* components of the problem type: the base problem (comp 0), then those of the modules */
 XPRM_EXPORT void *XPRMgetnextpbcomp(Model *m, void *prev, int code, int *comp)
 {
-  (void)m;
-  (void)prev;
-  (void)code;
+  intptr_t n = (intptr_t)prev;
+  int c = 0;
+  if (m == NULL || TYP(code) != T_PROB || n < 0 || (n > 0 && (c = pbcomp(m, (int)n)) == 0))
+    return NULL;
   if (comp != NULL)
-    *comp = 0;
-  return NULL;
+    *comp = c;
+  return (void *)(n + 1);
 }
