@@ -3,7 +3,7 @@
  *
  * This is NOT the modelling engine. It is a plain stand-in written for this
  * project so that the C# library can run: it compiles and runs the small model
- * language of shared/STANDIN.md and answers the XPRM* entry points the library
+ * language of stubs/engine/README.md and answers the XPRM* entry points the library
  * calls. Everything here is our own design.
  *
  * Files and who owns what:

@@ -1,6 +1,6 @@
 /*
  * Part of the engine stand-in of stubs/engine: this is NOT the modelling engine, only a plain
- * replacement written for this project (see core.h and shared/STANDIN.md).
+ * replacement written for this project (see core.h and stubs/engine/README.md).
  *
  * data.c: the run-time data of the stand-in.
  *   - interned strings, record types of a model

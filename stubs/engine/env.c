@@ -1,7 +1,7 @@
 /*
  * env.c - part of the engine stand-in (stubs/engine). This is NOT the modelling
  * engine: it is a plain replacement written for this project from what the C#
- * library expects (see shared/STANDIN.md and core.h).
+ * library expects (see stubs/engine/README.md and core.h).
  *
  * Environment (init/finish, temporary directory), licensing (never granted),
  * versions, working/locale directories, path expansion, the module (DSO) table

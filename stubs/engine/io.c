@@ -1,7 +1,7 @@
 /*
  * io.c - part of the engine stand-in (stubs/engine). This is NOT the modelling
  * engine: it is a plain replacement written for this project from what the C#
- * library expects (see shared/STANDIN.md and core.h).
+ * library expects (see stubs/engine/README.md and core.h).
  *
  * Streams: files of the file system (relative to the default working directory
  * when one is set; also "file:NAME"), "null:" (discards output, reads nothing),

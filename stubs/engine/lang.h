@@ -1,7 +1,7 @@
 /*
  * Engine stand-in (not the engine): private header of lang.c, interp.c and model.c.
  * The syntax tree, symbols, procedures and run state of a model of the small model
- * language described in shared/STANDIN.md.
+ * language described in stubs/engine/README.md.
  */
 #ifndef STANDIN_LANG_H
 #define STANDIN_LANG_H

@@ -3,7 +3,7 @@
  * the solution entry points.
  *
  * This file is part of the plain stand-in written for this project (see core.h and
- * shared/STANDIN.md); it is NOT the modelling engine. Everything here is our own design,
+ * stubs/engine/README.md); it is NOT the modelling engine. Everything here is our own design,
  * written from the C# callers in src/ and the project's docs.
  *
  * What it does:
