@@ -268,10 +268,9 @@ namespace Mosel
 			if (h == null && it != null)
 				h = IODrv_DotNetInitToCB.open(mmdotnet, it, ctx, ref mode, fname);
 
-			// A name with nothing bound gives a null obj, and obj.GetType() then throws
-			// NullReferenceException rather than this message.
+			// A member path that leads to null gives a null obj, reported as of type 'null'.
 			if (h == null)
-				throw new XPRMException("object '{0}' is of type '{1}'; dotnet I/O driver can only accept objects of type: TextReader, TextWriter, Stream, XPRMInitializationFrom, XPRMInitializationTo", fname, obj.GetType().Name);
+				throw new XPRMException("object '{0}' is of type '{1}'; dotnet I/O driver can only accept objects of type: TextReader, TextWriter, Stream, XPRMInitializationFrom, XPRMInitializationTo", fname, obj == null ? "null" : obj.GetType().Name);
 
 			// Registers under the native pointer, so the static read, write and close routines can
 			// find this driver.

@@ -255,7 +255,13 @@ namespace Mosel
       if(obj==null)
         throw new NullReferenceException();
       if(next!=null)
-        next.SetValue(fld.GetValue(obj), val);
+      {
+        // A struct member is a copy: the changed copy is written back into obj.
+        Object member = fld.GetValue(obj);
+        next.SetValue(member, val);
+        if(fld.FieldType.IsValueType)
+          fld.SetValue(obj, member);
+      }
       else
         fld.SetValue(obj, val);
     }
@@ -286,7 +292,13 @@ namespace Mosel
       if(obj==null)
         throw new NullReferenceException();
       if(next!=null)
-        next.SetValue(fld.GetValue(obj, null), val);
+      {
+        // A struct property returns a copy: the changed copy is written back through the setter.
+        Object member = fld.GetValue(obj, null);
+        next.SetValue(member, val);
+        if(fld.PropertyType.IsValueType)
+          fld.SetValue(obj, member, null);
+      }
       else
         fld.SetValue(obj, val, null);
     }

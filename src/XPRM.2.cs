@@ -374,8 +374,10 @@ namespace Mosel
             // entries.
             if (mod == null || !mod.IsLoaded)
             {
-                // Removes the stale entry so that the table does not grow with dead models.
+                // Removes the stale entry and frees its handle so that the table does not grow with
+                // dead models.
                 models.Remove(modref);
+                p.Free();
                 return null;
             }
 
@@ -404,7 +406,10 @@ namespace Mosel
             // different live model is left alone, and a throw follows unless this reference is
             // null.
             if (p_model == null || p_model == m)
+            {
                 models.Remove(m.Reference);
+                p.Free();
+            }
             else if (p_model != null && m.Reference != DllImports.NULL)
                 throw new XPRMException("ERROR: Model reference {0} associated with a different " +
                     "model object - please contact MIROMEX Support", m.Reference);

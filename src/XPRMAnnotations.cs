@@ -54,10 +54,8 @@ namespace Mosel
 		{
 			get
 			{
-				// Returns the first match with case-sensitive Equals, whatever the doc comment
-				// says; an annotation with a null Name throws here.
 				for (int i = 0; i < annotations.Length; ++i)
-					if (annotations[i].Name.Equals(name))
+					if (String.Equals(annotations[i].Name, name, StringComparison.OrdinalIgnoreCase))
 						return annotations[i];
 				// A missing name gives null rather than an exception, unlike the other named
 				// collections.

@@ -249,11 +249,12 @@ namespace Mosel
             int[] setVal = new int[arrayInfo.ArrayDimensions];
             int arrayIndex = 0;
             // With 'all', every cell is visited; otherwise only cells that hold a stored value are
-            // visited. setVal receives the index tuple of each cell.
+            // visited. setVal receives the index tuple of each cell; an array with no entries
+            // copies nothing.
             if ((flags.all ? 
                 DllImports.XPRMnifct_getfirstarrentry(moselObj.array, setVal) :
                 DllImports.XPRMnifct_getfirstarrtruentry(moselObj.array, setVal)) != 0)
-                throw new XPRMException("Unexpected failure returned by XPRMnifct_getfirstarrentry/XPRMnifct_getfirstarrtruentry");
+                return;
             do
             {
                 if (!flags.noindex)

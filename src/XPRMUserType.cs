@@ -43,7 +43,7 @@ namespace Mosel {
     
     public XPRMProblemComponents Components {
       get{
-	return new XPRMProblemComponents(Model,(int)TypeCode);
+	return new XPRMProblemComponents(Model,(int)base.TypeCode);
       }
     }
 

@@ -607,7 +607,7 @@ internal class XPRMReal : XPRMReference
       // the terminator.
       int len = DllImports.XPRMdsotyptostr(Model.Reference, (int)DllImports.XPRM_TYP(extnType), valref, null, 0);
       byte[] utf8text = new byte[len+1];
-      DllImports.XPRMdsotyptostr(Model.Reference, (int)DllImports.XPRM_TYP(extnType), valref, utf8text, len);
+      DllImports.XPRMdsotyptostr(Model.Reference, (int)DllImports.XPRM_TYP(extnType), valref, utf8text, len+1);
       GC.KeepAlive(Model);
       return AsUtf8.fromUtf8(utf8text);
     }
@@ -751,11 +751,12 @@ internal class XPRMReal : XPRMReference
       if (IsInitialised)
       {
         string ret = "{";
+        bool first = true;
         foreach (XPRMRecordField f in this.Fields)
         {
-          // A comma is added before every field except the first, so ret has length 1 only when it
-          // still holds just "{".
-          if (ret.Length > 1) ret += ",";
+          // A comma is added before every field except the first.
+          if (!first) ret += ",";
+          first = false;
           ret += GetValue(f).ToString();
         }
         ret += "}";

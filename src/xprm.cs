@@ -411,8 +411,9 @@ namespace Mosel
 	{
 	  int [] ndx;
 	  IList indices  = new ArrayList();
-	  ndx = FirstIndex;
-	  // do-while adds the first index before any check, so even an empty array returns one entry.
+	  ndx = new int[dim];
+	  // An array with no entries has no first index and gives an empty list.
+	  if(DllImports.XPRMgetfirstarrentry(arrRef, ndx) == 0)
 	  do 
 	    {
 	      indices.Add(ndx.Clone());
@@ -429,7 +430,8 @@ namespace Mosel
 	{
 	  int [] ndx;
 	  IList indices  = new ArrayList();
-	  ndx = FirstTEIndex;
+	  ndx = new int[dim];
+	  if(DllImports.XPRMgetfirstarrtruentry(arrRef, ndx) == 0)
 	  do 
 	    {
 	    indices.Add(ndx.Clone());

@@ -20,6 +20,7 @@ namespace Mosel.Tests
             "  A: array(S) of real\n" +
             "  T: array(S, 1..3) of integer\n" +
             "  D: dynamic array(S) of string\n" +
+            "  Z: set of string\n  E: dynamic array(Z) of real\n" +
             "  L: list of integer\n" +
             "  P = record\n   name: string\n   qty: integer\n  end-record\n" +
             "  p: P\n" +
@@ -89,6 +90,9 @@ namespace Mosel.Tests
                 Assert.Equal(3, D.Indices.Count);
                 Assert.Equal("only c", D.GetValueAsString("c"));
                 Assert.Equal("D=[(c)=only c]", D.ToString());
+                XPRMArray E = TestSupport.Value(m, "E").AsArray();
+                Assert.Empty(E.Indices);
+                Assert.Empty(E.TEIndices);
 
                 XPRMList L = TestSupport.Value(m, "L").AsList();
                 Assert.Equal("list", m.FindIdentifier("L").StructName);

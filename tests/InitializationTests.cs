@@ -93,7 +93,8 @@ namespace Mosel.Tests
 
         class Item { public string name; public int qty; }
         class Config { public int[] limits = { 8, 9 }; }
-        class Result { public double total; }
+        struct Pair { public double v; }
+        class Result { public double total; public Pair pair; public Pair Both { get; set; } }
 
         [Fact]
         public void RawDotNetDataBothWays()
@@ -110,11 +111,12 @@ namespace Mosel.Tests
                 xprm.Bind("outv", outv);
                 xprm.Bind("outd", outd);
                 xprm.Bind("res", res);
+                xprm.Bind("none", new double[0]);
                 XPRMModel m = TestSupport.Load(xprm,
                     "model raw\n declarations\n" +
                     "  V: array(1..3) of real\n  L: list of integer\n  Lim: list of integer\n" +
                     "  Names: set of string\n  Price: array(Names) of real\n  Qty: array(Names) of integer\n" +
-                    "  total: real\n  D: dynamic array(Names) of real\n" +
+                    "  total: real\n  D: dynamic array(Names) of real\n  N: dynamic array(Names) of real\n" +
                     " end-declarations\n" +
                     " initializations from \"dotnetraw:\"\n" +
                     "  V as \"noindex,vals\"\n  L as \"nums\"\n  Lim as \"cfg.limits\"\n" +
@@ -123,11 +125,14 @@ namespace Mosel.Tests
                     " total := sum(n in Names) Price(n) * Qty(n) + sum(i in 1..3) V(i) + sum(i in L) i + sum(i in Lim) i\n" +
                     " forall(i in 1..3) V(i) := V(i) * 2\n D(\"v\") := 4\n" +
                     " initializations to \"dotnetraw:\"\n  V as \"noindex,outv\"\n  total as \"res.total\"\n" +
-                    "  D as \"noindex,all,outd\"\n end-initializations\n" +
+                    "  D as \"noindex,all,outd\"\n  N as \"noindex,none\"\n" +
+                    "  total as \"res.pair.v\"\n  total as \"res.Both.v\"\n end-initializations\n" +
                     "end-model\n");
                 m.Run();
                 Assert.Equal(XPRMRunResult.RT_OK, m.ExecStatus);
                 Assert.Equal(80 + 7.5 + 9 + 17, res.total);
+                Assert.Equal(res.total, res.pair.v);
+                Assert.Equal(res.total, res.Both.v);
                 Assert.Equal(new[] { 3.0, 5.0, 7.0 }, outv);
                 Assert.Equal(new[] { 0.0, 4.0 }, outd);
             }

@@ -1117,9 +1117,8 @@ XPRM_EXPORT int XPRMfindtypecode(Model *m, const char *name)
   return -1;
 }
 
-/* text of an external value (only 'text' exists): length in bytes; with a buffer, at most
-   size bytes copied, NUL-terminated when there is room (C# passes size = length and a
-   zeroed buffer one byte longer) */
+/* text of an external value (only 'text' exists): length in bytes; with a buffer of size
+   bytes, at most size - 1 bytes copied and NUL-terminated */
 XPRM_EXPORT int XPRMdsotyptostr(Model *m, int t, void *ref, char *buf, int size)
 {
   const char *s;
@@ -1131,10 +1130,9 @@ XPRM_EXPORT int XPRMdsotyptostr(Model *m, int t, void *ref, char *buf, int size)
   len = (int)strlen(s);
   if (buf != NULL && size > 0)
   {
-    n = len < size ? len : size;
+    n = len < size ? len : size - 1;
     memcpy(buf, s, n);
-    if (n < size)
-      buf[n] = '\0';
+    buf[n] = '\0';
   }
   return len;
 }
