@@ -1,7 +1,7 @@
 /*
  * xprnls.c - a small working replacement of the text-conversion library the C#
  * library loads as "xprnls". It is NOT the original library: written for this
- * project from what the C# callers expect (src/xprm.cs AsUtf8, src/XPRMxnls.cs).
+ * project from what the C# callers expect (src/XPRMObjects.cs AsUtf8, src/XPRMxnls.cs).
  *
  * A conversion stream links the engine side (always UTF-8) to a callback side:
  * UTF-16 in native byte order for enc -2 (wide characters), UTF-8 otherwise.
