@@ -34,10 +34,10 @@ namespace Mosel {
 	  DllImports.XPRMalltypes val_struct;
 	  // Property 2 returns the type a user type expands to; a nonzero return leaves the code
 	  // unexpanded.
-	  if(DllImports.XPRMnifct_gettypeprop(ctx, typecode, 2, out val_struct)==0){
+	  if(DllImports.XPRMnifct_gettypeprop(ctx, typecode, DllImports.XPRM_TPROP_EXP, out val_struct)==0){
 	    if(val_struct.integer != expanded_typecode){
 	      // This code is kept as is and labelled "record" with no further expansion.
-	      if(val_struct.integer == 40960){
+	      if(val_struct.integer == (int)XPRMVarStruct.REC){
 		expanded_typecode=val_struct.integer;
 		typename="record";
 	      }else{ 
@@ -76,7 +76,7 @@ namespace Mosel {
     protected internal static string GetTypeName(IntPtr ctx, int type){
       DllImports.XPRMalltypes val_struct;
       // Property 0 gives the type name; an empty string is returned on failure.
-      if(DllImports.XPRMnifct_gettypeprop(ctx, type, 0, out val_struct)==0)
+      if(DllImports.XPRMnifct_gettypeprop(ctx, type, DllImports.XPRM_TPROP_NAME, out val_struct)==0)
 	return val_struct.GetString();
       else return "";
     }

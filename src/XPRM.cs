@@ -678,17 +678,17 @@ namespace Mosel
                 case 0:
                     break;
                 // Parse failure.
-                case 1:
+                case (int)XPRMCompileErrorCode.PARSING_FAILED:
                     throw new XPRMCompileException(XPRMCompileErrorCode.PARSING_FAILED,
                         string.Format("Parsing '{0}' to '{1}' failed - check Mosel error stream for more details",
                             src, dest));
                 // Semantic compilation failure.
-                case 2:
+                case (int)XPRMCompileErrorCode.COMPILATION_FAILED:
                     throw new XPRMCompileException(XPRMCompileErrorCode.COMPILATION_FAILED,
                         string.Format("Compiling '{0}' to '{1}' failed - check Mosel error stream for more details",
                             src, dest));
                 // The compiler ran but the output could not be written.
-                case 3:
+                case (int)XPRMCompileErrorCode.WRITING_BIM_FAILED:
                     throw new XPRMCompileException(XPRMCompileErrorCode.WRITING_BIM_FAILED,
                         string.Format("Writing of BIM file '{0}' failed - check Mosel error stream for more details",
                             dest));

@@ -13,7 +13,7 @@ namespace Mosel
 		/// Type code 4 is passed up for booleans.
 		/// </summary>
 		public XPRMConstantBoolean(XPRMObject owner, string n, bool v) :
-			base(owner,n,4)
+			base(owner,n,(int)XPRMVarType.BOOL)
 		{
 			val = v;
 		}

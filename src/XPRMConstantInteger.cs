@@ -13,7 +13,7 @@ namespace Mosel
 		/// Type code 1 is passed up for integers.
 		/// </summary>
 		public XPRMConstantInteger(XPRMObject owner, string n, int v) :
-			base(owner,n,1)
+			base(owner,n,(int)XPRMVarType.INT)
 		{
 			val = v;
 		}

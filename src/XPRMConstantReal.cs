@@ -13,7 +13,7 @@ namespace Mosel
 		/// Type code 2 is passed up for reals.
 		/// </summary>
 		public XPRMConstantReal(XPRMObject owner, string n, double v) :
-			base(owner,n,2)
+			base(owner,n,(int)XPRMVarType.REAL)
 		{
 			val = v;
 		}

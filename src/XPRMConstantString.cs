@@ -13,7 +13,7 @@ namespace Mosel
 		/// Type code 3 is passed up for strings.
 		/// </summary>
 		public XPRMConstantString(XPRMObject owner, string n, string v) :
-			base(owner,n,3)
+			base(owner,n,(int)XPRMVarType.STRING)
 		{
 			val = v;
 		}

@@ -90,8 +90,8 @@ namespace Mosel
     {
       get
       {
-        DllImports.XPRMalltypes t = new DllImports.XPRMalltypes(); // value as DllImports.XPRMalltypes
-        DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_VER*/ 2, out t);
+        DllImports.XPRMalltypes t = new DllImports.XPRMalltypes();
+        DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_VERSION, out t);
         // Keeps this object reachable until the native call returns, so the finalizer cannot
         // unload the model while the call is still using the handle.
         GC.KeepAlive(this);
@@ -194,11 +194,11 @@ namespace Mosel
           if (model != null)
           {
             DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-            int m = DllImports.XPRMgettypeprop(model.Reference, t, 0, out v);
+            int rc = DllImports.XPRMgettypeprop(model.Reference, t, DllImports.XPRM_TPROP_NAME, out v);
 
             // A nonzero return is a failure; the native call is not trusted to have filled in the
             // name.
-            if (m != 0) throw new XPRMException("XPRMgettypeprop failed to get name of type " + t);
+            if (rc != 0) throw new XPRMException("XPRMgettypeprop failed to get name of type " + t);
 
             return v.GetString();
           }
@@ -251,7 +251,7 @@ namespace Mosel
         case XPRMVarStruct.LIST: return "list";
         // Procedure type 0 means no return value, so it is a procedure; any other type makes it a
         // function.
-        case XPRMVarStruct.PROC: return ((type == 0) ? "procedure" : "function");
+        case XPRMVarStruct.PROC: return ((type == XPRMVarType.NOT) ? "procedure" : "function");
         case XPRMVarStruct.MEM: return "memory block";
         case XPRMVarStruct.UTYP: return "user type";
         case XPRMVarStruct.NTYP: return "native type";
@@ -315,7 +315,7 @@ namespace Mosel
         default: // Other - by default user type (record or native)
           DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
           DllImports.XPRMgettypeprop(/*model*/this.Reference, 
-            typecode, 0, /*name*/ out v);
+            typecode, DllImports.XPRM_TPROP_NAME, out v);
           String name =  v.GetString();
           DllImports.XPRMgettypeprop(/*model*/this.Reference, 
             typecode, /*XPRM_TYPPROP_SIZE*/ 2, /*size*/ out v);
@@ -526,7 +526,7 @@ namespace Mosel
 
       // Line indexes only have meaning within their own model, so a location from another model is
       // rejected.
-      if ((IntPtr)l.Model.Reference != Reference)
+      if (l.Model.Reference != Reference)
       {
         throw new XPRMException("Location does not belong to this model.");
       }
@@ -547,7 +547,7 @@ namespace Mosel
       if (model == DllImports.NULL)
         throw new XPRMException("Model has been unloaded.");
 
-      if ((IntPtr)l.Model.Reference != Reference)
+      if (l.Model.Reference != Reference)
       {
         throw new XPRMException("Location does not belong to this model.");
       }
@@ -727,9 +727,8 @@ namespace Mosel
 
         try
         {
-          // Masks the status down to the solved, infeasible, unbounded and unfinished bits (0xe).
-          return (XPRMProblemStatus)(DllImports.XPRMgetprobstat(model) & 
-            /*XPRM_PROB_SOLVED|XPRM_PROB_INFEAS|XPRM_PROB_UNBOUNDED|XPRM_PROB_UNFINISHED*/ 0xe);
+          // Masks the status down to the result field (XPRM_PBRES).
+          return (XPRMProblemStatus)(DllImports.XPRMgetprobstat(model) & DllImports.XPRM_PBRES);
         }
         finally
         {
@@ -753,7 +752,7 @@ namespace Mosel
         try
         {
           // Bit 1 marks that some solution or bounds are available.
-          return (DllImports.XPRMgetprobstat(model) & /*XPRM_PROB_VALID*/ 1) != 0;
+          return (DllImports.XPRMgetprobstat(model) & DllImports.XPRM_PBSOL) != 0;
         }
         finally
         {
@@ -818,8 +817,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_NAME*/ 0, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_NAME, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
         return v.GetString();
       }
@@ -838,8 +837,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_VERMESSAGE*/ 3, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_SYSCOM, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
         return v.GetString();
       }
@@ -858,8 +857,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_USERMESSAGE*/ 4, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_USRCOM, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
         return v.GetString();
       }
@@ -877,8 +876,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_NUMBER*/ 1, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_ID, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
         return v.integer;
       }
@@ -896,8 +895,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_REFCOUNT*/ 5, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_SIZE, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
         return (UInt64)v.size;
       }
@@ -915,8 +914,8 @@ namespace Mosel
           throw new XPRMException("Model has been unloaded.");
 
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetmodprop(model, /*XPRM_MODPROP_DATE*/ 7, out v);
-        if (h != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
+        int rc = DllImports.XPRMgetmodprop(model, DllImports.XPRM_PROP_DATE, out v);
+        if (rc != 0) throw new XPRMException("Unexpected failure getting information using XPRMgetmodprop");
         GC.KeepAlive(this);
 
         DateTime d = new DateTime(1970, 1, 1);

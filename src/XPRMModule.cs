@@ -26,8 +26,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_NAME*/ 0, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_NAME, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         // Keeps the owning model reachable until the native call returns, so it cannot be
         // finalized while the module handle is in use.
         GC.KeepAlive(Model);
@@ -45,8 +45,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_NUMBER*/ 1, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_ID, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return v.integer;
       }
@@ -61,8 +61,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_VER*/ 2, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_VERSION, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return new XPRMVersion(v.integer);
       }
@@ -78,8 +78,8 @@ namespace Mosel
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
         // Refcount uses property 6 here, while XPRMModel.Size uses 5 for the model property set.
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_REFCOUNT*/ 6, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_NBREF, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return v.integer;
       }
@@ -94,8 +94,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_CERTIF*/ 3, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_CERTIF*/ 3, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return v.GetString();
       }
@@ -110,8 +110,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_DSOPATH*/ 8, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_PATH, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return v.GetString();
       }
@@ -126,8 +126,8 @@ namespace Mosel
       get
       {
         DllImports.XPRMalltypes v = new DllImports.XPRMalltypes();
-        int h = DllImports.XPRMgetdsoprop(dsoref, /*XPRM_MODPROP_PRIORITY*/ 10, out v);
-        if (h != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
+        int rc = DllImports.XPRMgetdsoprop(dsoref, DllImports.XPRM_PROP_PRIORITY, out v);
+        if (rc != 0) throw new XPRMException("FAILED to get information using XPRMgetdsoprop");
         GC.KeepAlive(Model);
         return v.integer;
       }

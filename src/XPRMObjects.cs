@@ -320,7 +320,7 @@ namespace Mosel
     public bool IsDynamic
     {
       // Tests bits in the combined type code; any of them set makes the array dynamic.
-      get { return ((Type & 0x60000)!=0); }
+      get { return ((Type & DllImports.XPRM_MSK_GRP)!=0); }
     }
 
     public int Size 

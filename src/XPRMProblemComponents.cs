@@ -28,27 +28,27 @@ namespace Mosel
 		internal override void PopulateList(IList lst)
 		{
 			IntPtr it = IntPtr.Zero;
-			int ptbcind;
+			int compType;
 
-			// Walks the problem components of the given type; ptbcind identifies each component.
+			// Walks the problem components of the given type; compType identifies each component.
 			while ((it = DllImports.XPRMgetnextpbcomp(model.Reference, it, typecode,
-				   out ptbcind)) != IntPtr.Zero)
+				   out compType)) != IntPtr.Zero)
 			{
 				XPRMNativeType t;
 
-				// An index of zero stands for the base problem, which is built directly with a
+				// A component type of zero stands for the base problem, which is built directly with a
 				// fixed name and type code and no native type lookup.
-				if (ptbcind == 0)
+				if (compType == 0)
 					t = new XPRMNativeType(model, "mpproblem", 0x263);
 				else
 				{
 					DllImports.XPRMalltypes p;
 
 					// Property 0 gives the type name and property 1 gives its type code; both are
-					// read for the type that XPRM_TYP derives from ptbcind.
-					DllImports.XPRMgettypeprop(model.Reference, (int) DllImports.XPRM_TYP(ptbcind), 0, out p);
+					// read for the type that XPRM_TYP derives from compType.
+					DllImports.XPRMgettypeprop(model.Reference, (int) DllImports.XPRM_TYP(compType), DllImports.XPRM_TPROP_NAME, out p);
 					DllImports.XPRMalltypes c;
-					DllImports.XPRMgettypeprop(model.Reference, (int) DllImports.XPRM_TYP(ptbcind), 1, out c);
+					DllImports.XPRMgettypeprop(model.Reference, (int) DllImports.XPRM_TYP(compType), DllImports.XPRM_TPROP_FEAT, out c);
 					t = new XPRMNativeType(model, p.GetString(), c.integer);
 				}
 				lst.Add(t);

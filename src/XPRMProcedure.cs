@@ -26,7 +26,7 @@ namespace Mosel
       /// </summary>
       internal XPRMProcedureInfo(int type, int nbpar, string partyp)
       {
-        this.type = type | 0x5000;
+        this.type = type | (int)XPRMVarStruct.PROC;
         this.nbpar = nbpar;
         if (DllImports.XPRM_TYP(type) == XPRMVarType.EXTN && partyp != null && partyp.IndexOf(":") > 0)
         {
@@ -43,12 +43,8 @@ namespace Mosel
       internal XPRMProcedureInfo(XPRMModel model, IntPtr procRef)
       {
         this.procRef = procRef;
-        string partypRaw;
-        DllImports.XPRMgetprocinfo(procRef, out partypRaw, out nbpar, out type);
-        // The 0x5000 bits set the same read and write flags that XPRMParameter tests, 0x1000 |
-        // 0x4000.
-        type |= 0x5000;
-        partyp = partypRaw;
+        DllImports.XPRMgetprocinfo(procRef, out partyp, out nbpar, out type);
+        type |= (int)XPRMVarStruct.PROC;
         // The next overload is read once here, so Next() needs no further native query.
         nextProcRef = DllImports.XPRMgetnextproc(procRef);
         GC.KeepAlive(model);

@@ -71,15 +71,15 @@ namespace Mosel {
     /// <summary>
     /// Returns <code>true</code> if this is the set of integers in a range (<code>m..n</code>).
     /// </summary>
-    public bool IsRange {get{return (Type & 0x40000) == 0;}}
+    public bool IsRange {get{return (Type & (int)XPRMStorageState.GRP_GEN) == 0;}}
     /// <summary>
     /// Returns <code>true</code> if this set may be modified.
     /// </summary>
-    public bool IsDynamic {get{return (Type & 0x20000) != 0;} }
+    public bool IsDynamic {get{return (Type & (int)XPRMStorageState.GRP_DYN) != 0;} }
     /// <summary>
     /// Returns <code>true</code> if this set is fixed (constant after initialisation).
     /// </summary>
-    public bool IsFixed {get{return (Type & 0x80000) != 0; }}
+    public bool IsFixed {get{return (Type & DllImports.XPRM_MSK_FIN) != 0; }}
 
     /// <summary>
     /// Returns the number of elements in this linearly ordered collection.

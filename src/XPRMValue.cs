@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace Mosel
 {
@@ -42,12 +41,8 @@ namespace Mosel
   #region XPRMInteger
   internal class XPRMInteger : XPRMReference
   {
-    /// <summary>
-    /// The numbers passed to the base constructors (1 integer, 2 real, 3 string, 4 boolean, 5
-    /// variable, 6 constraint) are the type codes for these values.
-    /// </summary>
     int val;
-    internal XPRMInteger(XPRMObject owner, int v) : base(owner, 1)
+    internal XPRMInteger(XPRMObject owner, int v) : base(owner, (int)XPRMVarType.INT)
     {
       val = v;
     }
@@ -107,7 +102,7 @@ namespace Mosel
 internal class XPRMReal : XPRMReference
   {
     double val;
-    internal XPRMReal(XPRMObject owner, double v) : base(owner, 2)
+    internal XPRMReal(XPRMObject owner, double v) : base(owner, (int)XPRMVarType.REAL)
     {
       val = v;
     }
@@ -116,7 +111,7 @@ internal class XPRMReal : XPRMReference
       XPRMReal r = other as XPRMReal;
       // Uses exact double equality, so NaN never equals itself here, while 0.0 and -0.0 compare
       // equal.
-      if (r != null && Convert.ToDouble(r.val) == val) return true;
+      if (r != null && r.val == val) return true;
       return base.Equals(other);
     }
     public override int GetHashCode()
@@ -165,14 +160,14 @@ internal class XPRMReal : XPRMReference
   internal class XPRMBoolean : XPRMReference
   {
     bool val;
-    internal XPRMBoolean(XPRMObject owner, bool v) : base(owner, 4)
+    internal XPRMBoolean(XPRMObject owner, bool v) : base(owner, (int)XPRMVarType.BOOL)
     {
       val = v;
     }
     public override bool Equals(object other)
     {
       XPRMBoolean b = other as XPRMBoolean;
-      if (b != null && Convert.ToBoolean(b.val) == val) return true;
+      if (b != null && b.val == val) return true;
       return base.Equals(other);
     }
     public override int GetHashCode()
@@ -220,7 +215,7 @@ internal class XPRMReal : XPRMReference
   internal class XPRMString : XPRMReference
   {
     string val;
-    internal XPRMString(XPRMObject owner, string v) : base(owner, 3)
+    internal XPRMString(XPRMObject owner, string v) : base(owner, (int)XPRMVarType.STRING)
     {
       val = v;
     }
@@ -281,7 +276,7 @@ internal class XPRMReal : XPRMReference
   public class XPRMMPVar : XPRMReference
   {
     private IntPtr valref;
-    internal XPRMMPVar(XPRMObject owner, IntPtr valref) : base(owner, 5)
+    internal XPRMMPVar(XPRMObject owner, IntPtr valref) : base(owner, (int)XPRMVarType.MPVAR)
     {
       this.valref = valref;
     }
@@ -416,7 +411,7 @@ internal class XPRMReal : XPRMReference
   public class XPRMLinCtr : XPRMReference
   {
     private IntPtr ctrref;
-    internal XPRMLinCtr(XPRMObject owner, IntPtr val) : base(owner, 6)
+    internal XPRMLinCtr(XPRMObject owner, IntPtr val) : base(owner, (int)XPRMVarType.LINCTR)
     {
       this.ctrref = val;
     }
@@ -571,10 +566,10 @@ internal class XPRMReal : XPRMReference
     private IntPtr valref;
     private int extnType;
     /// <summary>
-    /// The base is given type 0xFFF, while the real extern type is kept in extnType and compared in
+    /// The base is given type EXTN, while the real extern type is kept in extnType and compared in
     /// Equals.
     /// </summary>
-    internal XPRMExternal(XPRMObject owner, IntPtr moselref, int type) : base(owner, 0xFFF)
+    internal XPRMExternal(XPRMObject owner, IntPtr moselref, int type) : base(owner, (int)XPRMVarType.EXTN)
     {
       this.valref = moselref;
       this.extnType = type;
@@ -602,7 +597,6 @@ internal class XPRMReal : XPRMReference
     #endregion
     public override string ToString()
     {
-      StringBuilder raw = new StringBuilder();
       // The first call with a null buffer only returns the text length; one extra byte is left for
       // the terminator.
       int len = DllImports.XPRMdsotyptostr(Model.Reference, (int)DllImports.XPRM_TYP(extnType), valref, null, 0);

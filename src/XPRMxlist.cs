@@ -28,7 +28,7 @@ namespace Mosel
 		/// </summary>
 		/// <seealso cref="XPRMCallbacks">
 		/// Callbacks, for a description of how dynamic lists are updated</seealso>
-		public bool IsDynamic { get {return (Type&0x20000) != 0;} }
+		public bool IsDynamic { get {return (Type & (int)XPRMStorageState.GRP_DYN) != 0;} }
 	
 		/// <summary>
 		/// Checks whether this Mosel list is empty (it might contain 'empty' values)

@@ -46,9 +46,9 @@ namespace Mosel
 		{
 			// Mode bit 2 means opened for writing; bit 1 means binary. A TextWriter accepts only
 			// text output.
-			if ((mode & 2) == 0)
+			if ((mode & DllImports.XPRM_F_WRITE) == 0)
 				throw new XPRMException("Object '{0}' is a TextWriter; this cannot be opened for reading", fname);
-			if ((mode & 1) != 0)
+			if ((mode & DllImports.XPRM_F_BINARY) != 0)
 				throw new XPRMException("Object '{0}' is a TextWriter; only text data can be written to this object", fname);
 
 			IODrv_DotNetStream_TextWriter iodrv = new IODrv_DotNetStream_TextWriter(mmdotnet, tw);
@@ -154,9 +154,9 @@ namespace Mosel
 		{
 			// A TextReader accepts only text input: neither the write bit (2) nor the binary bit
 			// (1) may be set.
-			if ((mode & 2) != 0)
+			if ((mode & DllImports.XPRM_F_WRITE) != 0)
 				throw new XPRMException("Object '{0}' is a TextReader; this cannot be opened for writing", fname);
-			if ((mode & 1) != 0)
+			if ((mode & DllImports.XPRM_F_BINARY) != 0)
 				throw new XPRMException("Object '{0}' is a TextReader; only text data can be read from this object", fname);
 
 			IODrv_DotNetStream_TextReader iodrv = new IODrv_DotNetStream_TextReader(mmdotnet, tr);
@@ -244,9 +244,9 @@ namespace Mosel
 		{
 			// Bit 2 selects writing; otherwise the stream is opened for reading, so the matching
 			// capability is checked.
-			if ((mode & 2) != 0 && !str.CanWrite)
+			if ((mode & DllImports.XPRM_F_WRITE) != 0 && !str.CanWrite)
 				throw new XPRMException("Stream '{0}' is a Stream that does not support writing", fname);
-			if ((mode & 2) == 0 && !str.CanRead)
+			if ((mode & DllImports.XPRM_F_WRITE) == 0 && !str.CanRead)
 				throw new XPRMException("Stream '{0}' is a Stream that does not support reading", fname);
 
 			IODrv_DotNetStream_Stream iodrv = new IODrv_DotNetStream_Stream(mmdotnet, str);
@@ -325,14 +325,14 @@ namespace Mosel
 		{
 			// Bit 32 marks an initializations block. Opening is rejected outside one, or for
 			// output (bit 2).
-			if ((mode & 32) == 0)
+			if ((mode & DllImports.XPRM_F_INIT) == 0)
 				throw new XPRMException("dotnet: XPRMInitializationFrom delegate may only be used within an initialisations-from block");
-			if ((mode & 2) != 0)
+			if ((mode & DllImports.XPRM_F_WRITE) != 0)
 				throw new XPRMException("dotnet: XPRMInitializationFrom delegate may only be used within an initialisations-from block");
 			// The block bit is cleared and the binary bit set, so the engine hands data over
 			// through the callback rather than as text.
-			mode &= ~32;
-			mode |= 1;
+			mode &= ~DllImports.XPRM_F_INIT;
+			mode |= DllImports.XPRM_F_BINARY;
 			
 			return new IODrv_DotNetInitFromCB(mmdotnet, initFrom, ctx);
 		}
@@ -398,12 +398,12 @@ namespace Mosel
 		{
 			// Valid only in an initializations-to block, which means block bit 32 and write bit 2
 			// must both be set.
-			if ((mode & 32) == 0)
+			if ((mode & DllImports.XPRM_F_INIT) == 0)
 				throw new XPRMException("dotnet: XPRMInitializationTo delegate may only be used within an initialisations-to block");
-			if ((mode & 2) == 0)
+			if ((mode & DllImports.XPRM_F_WRITE) == 0)
 				throw new XPRMException("dotnet: XPRMInitializationTo delegate may only be used within an initialisations-to block");
-			mode &= ~32;
-			mode |= 1;
+			mode &= ~DllImports.XPRM_F_INIT;
+			mode |= DllImports.XPRM_F_BINARY;
 			
 			return new IODrv_DotNetInitToCB(mmdotnet, initTo, ctx);
 		}
@@ -473,10 +473,10 @@ namespace Mosel
 		{
 			// dotnetraw only handles labelled records from initializations blocks. The block bit
 			// is cleared once it has been checked.
-			if ((mode & 32) == 0)
+			if ((mode & DllImports.XPRM_F_INIT) == 0)
 				throw new XPRMException("dotnetraw: I/O driver may only be used within an initializations block");
 
-			mode &= ~32;
+			mode &= ~DllImports.XPRM_F_INIT;
 			
 			// prepare default flags
 			DotNetRawFlags dflags = default(DotNetRawFlags);

@@ -50,8 +50,8 @@ namespace Mosel
       catch (System.Exception exc)
       {
         DllImports.XPRMnifct_setioerrmsg(ctx, exc.Message, 255);
-        // Clears bit 0x40 in the caller's mode on failure, leaving the other mode bits untouched.
-        mode &= ~0x40;
+        // Clears the silent bit in the caller's mode on failure, leaving the other mode bits untouched.
+        mode &= ~DllImports.XPRM_F_SILENT;
         return IntPtr.Zero;
       }
     }
@@ -65,7 +65,7 @@ namespace Mosel
       catch (System.Exception exc)
       {
         DllImports.XPRMnifct_setioerrmsg(ctx, exc.Message, 255);
-        mode &= ~0x40;
+        mode &= ~DllImports.XPRM_F_SILENT;
         return IntPtr.Zero;
       }
     }
