@@ -197,7 +197,7 @@ namespace Mosel
             /// 4 bytes, so the upper bytes of the union keep whatever they held before.
             /// </summary>
             public Boolean Bool {
-                get { return !(boolean == 0 ); }
+                get { return boolean != 0; }
                 set { boolean = value ? 1 : 0; }
             }
 
@@ -944,7 +944,7 @@ namespace Mosel
 
         /* Printing messages on the console */
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void XPRMnifct_dispmsg(IntPtr arg1, string format);
+        public static extern void XPRMnifct_dispmsg(IntPtr ctx, string format);
 
         /* Manipulating references */
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
@@ -957,13 +957,13 @@ namespace Mosel
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr XPRMnifct_newref(IntPtr ctx, int type, IntPtr arg3);
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void XPRMnifct_delref(IntPtr ctx, int type, IntPtr arg3);
+        public static extern void XPRMnifct_delref(IntPtr ctx, int type, IntPtr reference);
 
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern int XPRMnifct_getlistsize(IntPtr list);
 
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr XPRMnifct_getnextlistelt(IntPtr list, IntPtr arg2,
+        public static extern IntPtr XPRMnifct_getnextlistelt(IntPtr list, IntPtr reference,
                                                             out int type, out XPRMalltypes elt);
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern int XPRMnifct_addellist(IntPtr ctx, IntPtr list, int type,
@@ -972,17 +972,17 @@ namespace Mosel
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr XPRMnifct_getnextfield(
             IntPtr ctx,
-            IntPtr arg2, int code,
+            IntPtr reference, int code,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Mosel.AsUtf8")]
             out string name, out int type, out int number);
 
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern void XPRMnifct_getfieldval(IntPtr ctx, int code,
-            IntPtr arg3, int num, out XPRMalltypes val);
+            IntPtr recRef, int num, out XPRMalltypes val);
 
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern int XPRMnifct_setfieldval(IntPtr ctx, int code,
-            IntPtr arg3, int num, ref XPRMalltypes val);
+            IntPtr recRef, int num, ref XPRMalltypes val);
 
         /* NIFCT functions not availabe in the interactive interface */
         [DllImport("xprmdn-c-helper.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]

@@ -269,18 +269,18 @@ namespace Mosel
 
   internal class ValueAccessor_Property : ValueAccessor
   {
-    private PropertyInfo fld;
+    private PropertyInfo prop;
 
-    protected internal ValueAccessor_Property(PropertyInfo fld)
+    protected internal ValueAccessor_Property(PropertyInfo prop)
     {
-      this.fld = fld;
+      this.prop = prop;
     }
 
     internal override Object GetValue(Object obj)
     {
       if(obj==null)
         throw new NullReferenceException();
-      obj = fld.GetValue(obj, null);
+      obj = prop.GetValue(obj, null);
       if(next==null)
         return obj;
       else
@@ -294,13 +294,13 @@ namespace Mosel
       if(next!=null)
       {
         // A struct property returns a copy: the changed copy is written back through the setter.
-        Object member = fld.GetValue(obj, null);
+        Object member = prop.GetValue(obj, null);
         next.SetValue(member, val);
-        if(fld.PropertyType.IsValueType)
-          fld.SetValue(obj, member, null);
+        if(prop.PropertyType.IsValueType)
+          prop.SetValue(obj, member, null);
       }
       else
-        fld.SetValue(obj, val, null);
+        prop.SetValue(obj, val, null);
     }
   }
 

@@ -17,25 +17,25 @@ namespace Mosel
         private readonly DllImports.XPRMIOCallbackFunction textOutputDirectDelegate = null;
         private readonly DllImports.XPRMIOCallbackFunction inputDirectDelegate = null;
 
-        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackOutput r, object obj)
+        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackOutput cb, object obj)
             : base(owner)
         {
             this.obj = obj;
-            outputCallback = r;
+            outputCallback = cb;
             outputDirectDelegate = new DllImports.XPRMIOCallbackFunction(OutputCallbackDirect);
         }
-        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackOutputText t, object obj)
+        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackOutputText cb, object obj)
             : base(owner)
         {
             this.obj = obj;
-            textOutputCallback = t;
+            textOutputCallback = cb;
             textOutputDirectDelegate = new DllImports.XPRMIOCallbackFunction(TextOutputCallbackDirect);
         }
-        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackInput w, object obj)
+        internal XPRMIOCallback(XPRMObject owner, XPRMIOCallbackInput cb, object obj)
             : base(owner)
         {
             this.obj = obj;
-            inputCallback = w;
+            inputCallback = cb;
             inputDirectDelegate = new DllImports.XPRMIOCallbackFunction(InputCallbackDirect);
         }
 

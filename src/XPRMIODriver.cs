@@ -6,21 +6,21 @@ namespace Mosel
 	public class XPRMIODriver: XPRMObjectBase, XPRMNamed
 	{
 		private string dso;
-		private string n;
-		private string i;
+		private string name;
+		private string info;
 
 		internal XPRMIODriver(string dso, string name, string info, XPRMObject owner):
 			base(owner)
 		{
 			this.dso = dso;
-			n = name;
-			i = info;
+			this.name = name;
+			this.info = info;
 		}
 		/// <summary>
 		/// Get name of the IO driver.
 		/// </summary>
 		/// <returns>Name of IO driver.</returns>
-		public string Name { get { return n; } }
+		public string Name { get { return name; } }
 		/// <summary>
 		/// Get name of the module the IO driver is in.
 		/// </summary>
@@ -29,7 +29,7 @@ namespace Mosel
 		/// Get information about the IO driver.
 		/// </summary>
 		/// <returns>Information about IO driver.</returns>
-		public string Info { get { return i; } }
+		public string Info { get { return info; } }
 		/// <summary>
 		/// Get the module the IOCallback is in.
 		/// </summary>

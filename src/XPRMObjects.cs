@@ -296,7 +296,7 @@ namespace Mosel
     public override bool Equals(object other)
     {
       XPRMArray othera = other as XPRMArray;
-      if (othera != null && (IntPtr)othera.arrRef == (IntPtr)arrRef)
+      if (othera != null && othera.arrRef == arrRef)
 	return true;
       else
 	return base.Equals(other);
@@ -314,7 +314,7 @@ namespace Mosel
 
     public override bool IsInitialised
     {
-      get { return (IntPtr)arrRef != DllImports.NULL; }
+      get { return arrRef != DllImports.NULL; }
     }
 
     public bool IsDynamic
@@ -980,8 +980,7 @@ namespace Mosel
 
     object ICustomMarshaler.MarshalNativeToManaged(IntPtr ptr)
     {
-      string s = fromUtf8(ptr);
-      return s;
+      return fromUtf8(ptr);
     }
 
 

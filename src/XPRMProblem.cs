@@ -8,15 +8,15 @@ namespace Mosel
   /// </summary>
   public class XPRMProblem : XPRMValue, XPRMTyped
   {
-    private IntPtr recRef;
+    private IntPtr probRef;
     internal XPRMProblem(XPRMObject owner, int type, IntPtr reference) : base(owner, type)
     {
-      this.recRef = reference;
+      this.probRef = reference;
     }
 
     internal IntPtr Reference
     {
-      get { return this.recRef; }
+      get { return this.probRef; }
     }
     
     #region XPRMValue overrides
@@ -34,7 +34,7 @@ namespace Mosel
     /// </summary>
     public override bool IsInitialised
     {
-      get { return recRef != IntPtr.Zero; }
+      get { return probRef != IntPtr.Zero; }
     }
     /// <summary>
     /// If this value is an XPRMProblem, return "problem" as per the Mosel Language Reference.
@@ -46,7 +46,7 @@ namespace Mosel
     public override string ToString()
     {
       if (IsInitialised)
-        return string.Format("(problem{0})", this.recRef);
+        return string.Format("(problem{0})", this.probRef);
       else
         return "(problem)";
     }

@@ -60,13 +60,13 @@ namespace Mosel
 		{
 			IntPtr it = IntPtr.Zero;
 			string name, proto;
-			int code, typecode;
+			int type, nbpar;
 
-			// Each step fills in the name, prototype, type code and code of one procedure; a zero
-			// iterator ends the list.
+			// Each step fills in the name, prototype, parameter count and type of one procedure; a
+			// zero iterator ends the list.
 			while ((it = DllImports.XPRMgetnextdsoproc(dso.Reference, it,
-				   out name, out proto, out typecode, out code)) != IntPtr.Zero)
-				lst.Add(new XPRMProcedure(dso, code, name, typecode, proto));
+				   out name, out proto, out nbpar, out type)) != IntPtr.Zero)
+				lst.Add(new XPRMProcedure(dso, type, name, nbpar, proto));
 			// Keeps the model alive until the last native call has returned.
 			GC.KeepAlive(Model);
 		}
@@ -103,15 +103,14 @@ namespace Mosel
 		{
 			string dsoname = (dso != null ? dso.Name : null);
 			IntPtr it = IntPtr.Zero;
-			string drvname, name, info;
+			string drvname, modname, info;
 
-			while ((it = DllImports.XPRMgetnextiodrv(it, out drvname, out name, out info)) != IntPtr.Zero)
+			while ((it = DllImports.XPRMgetnextiodrv(it, out drvname, out modname, out info)) != IntPtr.Zero)
 			{
-				string mname;
 				// For a module list, a driver with a null module name is skipped, so
 				// dsoname.Equals is never called with null; the comparison is case sensitive.
-				if (dso == null || (mname = name) != null && dsoname.Equals(mname))
-					lst.Add(new XPRMIODriver(name, drvname, info, (dso != null ? dso : Owner)));
+				if (dso == null || modname != null && dsoname.Equals(modname))
+					lst.Add(new XPRMIODriver(modname, drvname, info, (dso != null ? dso : Owner)));
 			}
 			// Keeps the model alive until the native walk is over.
 			GC.KeepAlive(Model);

@@ -25,12 +25,12 @@ namespace Mosel {
     /// it.
     /// </summary>
     internal override void PopulateList(IList lst){
-      IntPtr rec=IntPtr.Zero;
+      IntPtr it=IntPtr.Zero;
       string name;
       int fldtype;
       int num;
 
-      while((rec=DllImports.XPRMgetnextfield(model.Reference,rec,type,out name,out fldtype,out num))!=IntPtr.Zero){
+      while((it=DllImports.XPRMgetnextfield(model.Reference,it,type,out name,out fldtype,out num))!=IntPtr.Zero){
 	// Each field keeps the model as owner, so fields outlive this list.
 	lst.Add(new XPRMRecordField(model,name,num,fldtype));
       }

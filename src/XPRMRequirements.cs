@@ -19,7 +19,7 @@ namespace Mosel
     {
       this.model = model;
     }
-    #region XPRMListBase Members
+    #region XPRMObjectsList Members
 
     /// <summary>
     /// Walks the requirements from a zero cursor until the native call returns zero, adding each
@@ -28,13 +28,13 @@ namespace Mosel
     internal override void PopulateList(System.Collections.IList lst)
     {
       IntPtr nextRef=IntPtr.Zero;
-      string nthdso;
+      string reqName;
       int typ;
       IntPtr info;
       // Only the requirement name is used; the type and info values are read and discarded.
-      while ((nextRef = DllImports.XPRMgetnextreq(model.Reference, nextRef, out nthdso, out typ, out info)) != IntPtr.Zero)
+      while ((nextRef = DllImports.XPRMgetnextreq(model.Reference, nextRef, out reqName, out typ, out info)) != IntPtr.Zero)
       {
-        lst.Add(model.FindIdentifier(nthdso));
+        lst.Add(model.FindIdentifier(reqName));
       }
       GC.KeepAlive(model);
     }

@@ -21,7 +21,7 @@ namespace Mosel {
       dfltType=type;
       // The accessor is chosen once from the element type passed in, so later index lookups do not
       // re-check the type.
-      switch((XPRMVarType)DllImports.XPRM_TYP(type)){
+      switch(DllImports.XPRM_TYP(type)){
       case XPRMVarType.INT: indexAccessor=new IntSetIndexAccessor(this); break;
       case XPRMVarType.REAL: indexAccessor=new RealSetIndexAccessor(this); break;
       case XPRMVarType.STRING: indexAccessor=new StringSetIndexAccessor(this); break;
@@ -33,7 +33,7 @@ namespace Mosel {
     public override bool Equals(object other){
       XPRMSet oth=other as XPRMSet;
       // Two wrappers over the same native set are equal even if they are different objects.
-      if(oth!=null && (IntPtr)oth.setref == this.setref) return true;
+      if(oth!=null && oth.setref == this.setref) return true;
       return base.Equals(other);
     }
 
@@ -66,7 +66,7 @@ namespace Mosel {
     /// <summary>
     /// Size is never asked for when the set is uninitialised, because of the short-circuit.
     /// </summary>
-    public override bool IsInitialised { get{return (IntPtr)setref != DllImports.NULL;} }
+    public override bool IsInitialised { get{return setref != DllImports.NULL;} }
 
     /// <summary>
     /// Returns <code>true</code> if this is the set of integers in a range (<code>m..n</code>).

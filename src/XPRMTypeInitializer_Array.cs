@@ -72,11 +72,11 @@ namespace Mosel
                 {
                     throw new XPRMException("'noindex' flag may only be used to initialize an array indexed by a single set of integers");
                 }
-                indexValueAccessor = dotNetFields.Count > 0 ? (ValueAccessor)dotNetFields[0] : new ValueAccessor_This();
-                elemValueAccessor = new ValueAccessor_Counter();
+                elemValueAccessor = dotNetFields.Count > 0 ? (ValueAccessor)dotNetFields[0] : new ValueAccessor_This();
+                indexValueAccessor = new ValueAccessor_Counter();
                 // The accessor list is rebuilt in the order the loop below expects: the index
                 // (counter) first, then the element value last.
-                dotNetFields = new ArrayList(); dotNetFields.Add(elemValueAccessor); dotNetFields.Add(indexValueAccessor);
+                dotNetFields = new ArrayList(); dotNetFields.Add(indexValueAccessor); dotNetFields.Add(elemValueAccessor);
             }
             else
             {
@@ -89,7 +89,7 @@ namespace Mosel
             }
             // When this is true, setarrval creates the cell and the element initializer fills it
             // in place; otherwise a new value is built and copied into the cell.
-            bool elemAccessorSupportsInitTo = arrayInfo.InitializeElementsDirectly;
+            bool initializeElementsDirectly = arrayInfo.InitializeElementsDirectly;
             int[] setval = new int[arrayInfo.ArrayDimensions];
             
             // Every successful beginarrinit must be paired with endarrinit, which the finally
@@ -110,7 +110,7 @@ namespace Mosel
                         XPRMtypeval setElem = arrayInfo.IndexSets[j].SetElemInitializer.InitNew(ctx, val, (ValueAccessor)dotNetFields[j]);
                         try
                         {
-                            if (DllImports.XPRMnifct_addelset(ctx, (IntPtr)arrayInfo.IndexSets[j].SetRef, ref setElem.valStruct, out setval[j]) != 0)
+                            if (DllImports.XPRMnifct_addelset(ctx, arrayInfo.IndexSets[j].SetRef, ref setElem.valStruct, out setval[j]) != 0)
                                 throw new XPRMException("Error adding item to index set");
                         }
                         finally
@@ -118,7 +118,7 @@ namespace Mosel
                             setElem.Dispose();
                         }
                     }
-                    if (elemAccessorSupportsInitTo)
+                    if (initializeElementsDirectly)
                     {
                         DllImports.XPRMalltypes newval = new DllImports.XPRMalltypes();
                         int result = DllImports.XPRMnifct_setarrval(ctx, moselObj.array, setval, ref newval);

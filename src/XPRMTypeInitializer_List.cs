@@ -80,7 +80,6 @@ namespace Mosel
                     DllImports.XPRMalltypes val = new DllImports.XPRMalltypes();
                     foreach (object lstElemObj in dotnetObj)
                     {
-                        object realElem = lstElemObj;
                         if ((lstelt = DllImports.XPRMnifct_getnextlistelt(
                             moselObj.list,
                             lstelt,
@@ -91,14 +90,13 @@ namespace Mosel
                         // A new initializer is built for each element, based on that element's own
                         // type.
                         XPRMTypeInitializer initializer = XPRMTypeInitializer.Create(ctx, type);
-                        initializer.InitFrom(ctx, ref val, realElem, elemValueAccessor);
+                        initializer.InitFrom(ctx, ref val, lstElemObj, elemValueAccessor);
                         cnt++;
                     }
                 }else{
                     foreach (object lstElemObj in dotnetObj)
                     {
-                        object realElem = lstElemObj;
-                        XPRMtypeval listElem = listElemInitializer.InitNew(ctx, realElem, elemValueAccessor);
+                        XPRMtypeval listElem = listElemInitializer.InitNew(ctx, lstElemObj, elemValueAccessor);
                         try
                         {
                             // Appends to the end of the list, so the source order is kept.

@@ -272,17 +272,17 @@ namespace Mosel
                     {
                         // Cells are used as keys by value through the comparer; the tuple is
                         // cloned when stored because cell is overwritten by each step of the walk.
-                        bool[] val = (bool[])indices[cell];
-                        if (val == null)
+                        bool[] rowUsage = (bool[])indices[cell];
+                        if (rowUsage == null)
                         {
-                            val = new bool[arrays.Length];
+                            rowUsage = new bool[arrays.Length];
                             for (int j = 0; j < arrays.Length; j++)
-                                val[j] = false;
-                            indices[cell.Clone()] = val;
+                                rowUsage[j] = false;
+                            indices[cell.Clone()] = rowUsage;
                         }
                         // Marks that array i has an entry at this row, so rows missing from some
                         // arrays leave those value fields unset.
-                        val[i] = true;
+                        rowUsage[i] = true;
                     } while ((flags.all ?
                         DllImports.XPRMnifct_getnextarrentry(arrays[i].ArrayRef, cell) :
                         DllImports.XPRMnifct_getnextarrtruentry(arrays[i].ArrayRef, cell)) == 0
@@ -328,8 +328,8 @@ namespace Mosel
         {
             public bool Equals(object o1, object o2)
             {
-                int[] i1 = ((int[])o1);
-                int[] i2 = ((int[])o2);
+                int[] i1 = (int[])o1;
+                int[] i2 = (int[])o2;
                 if (i1.Length != i2.Length) return false;
                 // Index tuples are compared by Mosel's own index comparison, with 0 meaning equal.
                 return DllImports.XPRMnifct_cmpindices(i1.Length, i1, i2) == 0;
@@ -337,7 +337,7 @@ namespace Mosel
 
             public int GetHashCode(object obj)
             {
-                int[] i = ((int[])obj);
+                int[] i = (int[])obj;
                 int resultHash = 0;
                 for (int j = 0; j < i.Length; j++)
                     resultHash = resultHash ^ (i[j] << j);

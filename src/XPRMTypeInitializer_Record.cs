@@ -102,11 +102,11 @@ namespace Mosel
             /* A list of attribute accessors, used to resolve fields of the record
              * object.
              */
-            IList nAttrs = dnField.FieldAccessors;
+            IList fieldAccessors = dnField.FieldAccessors;
 
             /* We need exactly one attribute accessor per record field. */
-            if (nAttrs.Count != fields.Length)
-                throw new XPRMException("You must specify {0} object fields in brackets after the object name, one for each record field (found {1})", fields.Length, nAttrs.Count);
+            if (fieldAccessors.Count != fields.Length)
+                throw new XPRMException("You must specify {0} object fields in brackets after the object name, one for each record field (found {1})", fields.Length, fieldAccessors.Count);
 
             /* Iterate over fields. */
             for (int i = 0; i < fields.Length; i++)
@@ -118,7 +118,7 @@ namespace Mosel
                 DllImports.XPRMnifct_getfieldval(ctx, typecode.TypeNumber, moselObj.moselref, fields[i].number, out val);
 
                 /* Initialize. */
-                fields[i].initializer.InitFrom(ctx, ref val, obj, (ValueAccessor)nAttrs[i]);
+                fields[i].initializer.InitFrom(ctx, ref val, obj, (ValueAccessor)fieldAccessors[i]);
 
                 /* Write back unless the field is a collection.
                  */

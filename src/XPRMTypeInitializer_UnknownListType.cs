@@ -62,7 +62,7 @@ namespace Mosel
         internal override int InitFrom(IntPtr ctx, ref DllImports.XPRMalltypes moselObj, object rootObj, Mosel.ValueAccessor dnField)
         {
             XPRMTypeInitializer initializer = GetInitializer(ctx, ref moselObj);
-            return (initializer).InitFrom(ctx, ref moselObj, rootObj, dnField);
+            return initializer.InitFrom(ctx, ref moselObj, rootObj, dnField);
         }
 
 

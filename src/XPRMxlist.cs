@@ -94,7 +94,7 @@ namespace Mosel
 		/// Checks whether this Mosel list is initialised
 		/// </summary>
 		/// <value>true iff the list is initialised</value>
-		public override bool IsInitialised { get {return (IntPtr)lstRef != DllImports.NULL;} }
+		public override bool IsInitialised { get {return lstRef != DllImports.NULL;} }
 
 		/// <summary>
 		/// This value as a list.
