@@ -41,7 +41,7 @@ namespace Mosel
         /// <param name="rootObj">The .NET object containing the field to assign from</param>
         /// <param name="dnField">The .NET type describing the field to assign from</param>
         /// <returns></returns>
-        internal override int InitFrom(IntPtr ctx, ref DllImports.XPRMalltypes moselObj, object rootObj, Mosel.ValueAccessor dnField)
+        internal override int InitFrom(IntPtr ctx, ref DllImports.XPRMalltypes moselObj, object rootObj, ValueAccessor dnField)
         {
             // Array info is read from the live Mosel array, so the index sets and dimension count
             // are those the model currently declares.

@@ -59,7 +59,7 @@ namespace Mosel
         /// <param name="rootObj">The .NET object containing the field or instance to assign from</param>
         /// <param name="dnField">The .NET type describing the field or instance we are assigning from</param>
         /// <returns>Number of elements added</returns>
-        internal override int InitFrom(IntPtr ctx, ref DllImports.XPRMalltypes moselObj, object rootObj, Mosel.ValueAccessor dnField)
+        internal override int InitFrom(IntPtr ctx, ref DllImports.XPRMalltypes moselObj, object rootObj, ValueAccessor dnField)
         {
             XPRMTypeInitializer initializer = GetInitializer(ctx, ref moselObj);
             return initializer.InitFrom(ctx, ref moselObj, rootObj, dnField);

@@ -298,7 +298,7 @@ internal class XPRMReal : XPRMReference
     {
       get { return this.valref != IntPtr.Zero; }
     }
-    public override Mosel.XPRMMPVar AsMPVar()
+    public override XPRMMPVar AsMPVar()
     {
       return this;
     }
